@@ -382,10 +382,10 @@ namespace BriviMex.Mcp
                 throw new JsonRpcException(-32004, "Vault is read-only.");
 
             string bundleJson = ReadBoundedString(args, "bundleJson", 512 * 1024, required: true);
-            AinCertBundleImport import;
+            FenmeLiaBundleImport import;
             try
             {
-                import = CertificateInspector.ParseAinCertVaultBundle(bundleJson);
+                import = CertificateInspector.ParseFenmeLiaVaultBundle(bundleJson);
             }
             catch (Exception ex)
             {
@@ -621,7 +621,7 @@ namespace BriviMex.Mcp
         {
             // A closed vault has nothing to analyse, so it reports Golden with a score of 100.
             if (!m_session.IsOpen)
-                return new VaultHygieneReport { State = HygieneUiState.Golden, Score = 100 };
+                return new VaultHygieneReport { State = HygieneUiState.Ideal, Score = 100 };
 
             IReadOnlyList<VaultEntry> live = m_session.GetEntries(null);
             var snapshots = new List<HygieneEntrySnapshot>(live.Count);
