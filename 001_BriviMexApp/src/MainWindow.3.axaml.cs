@@ -335,11 +335,11 @@ public partial class MainWindow : Window
 
         string? path;
 
-        // A non-null FenmeLiaBundlePickerAsync replaces the file dialog. An empty or cancelled path
+        // A non-null AinCertBundlePickerAsync replaces the file dialog. An empty or cancelled path
         // ends the import.
-        if (FenmeLiaBundlePickerAsync is not null)
+        if (AinCertBundlePickerAsync is not null)
         {
-            path = await FenmeLiaBundlePickerAsync();
+            path = await AinCertBundlePickerAsync();
         }
         else
         {

@@ -277,6 +277,8 @@ namespace BriviMex.App
         {
             m_tmTotp.Interval = TimeSpan.FromSeconds(1);
             m_tmTotp.Tick += (a, b) => UpdateTotpDisplay();
+            GroupList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((o, ns) => BuildGroupRowTemplate());
+            EntryList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((o, ns) => BuildTitleRowTemplate());
             PopulateCustomKindCombo();
             PopulateSortCombo();
             ReloadUiSettings();

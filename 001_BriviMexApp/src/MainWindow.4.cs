@@ -272,7 +272,7 @@ namespace BriviMex.App
             }
             else
             {
-                strPath = await PickFileAsync("Adjuntar fichero", "Todos los ficheros", "*.*").ConfigureAwait(true);
+                strPath = await PickFileAsync("Adjuntar fichero", "Todos los ficheros", new[] { "*.*" }).ConfigureAwait(true);
             }
             // A null or empty path means the dialog was cancelled.
             if (!string.IsNullOrEmpty(strPath))
