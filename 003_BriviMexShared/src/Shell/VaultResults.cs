@@ -50,3 +50,40 @@ namespace BriviMex.Shell
         public string Message { get; init; } = string.Empty;
     }
 }
+
+namespace BriviMex.Shell
+{
+    public enum VaultChangeKeyStatus
+    {
+        Changed,
+        WrongCurrentPassword,
+        InvalidNewKey,
+        ReadOnly,
+        Failed
+    }
+
+    public sealed class VaultChangeKeyResult
+    {
+        public VaultChangeKeyStatus Status { get; init; }
+        public string Message { get; init; } = string.Empty;
+        /// <summary>Files that still open with the old key; empty unless the key changed.</summary>
+        public IList<VaultPurgeCandidate> PurgeCandidates { get; init; } = new List<VaultPurgeCandidate>();
+    }
+
+    public sealed class VaultPurgeCandidate
+    {
+        public string DisplayName { get; init; } = string.Empty;
+        public string FilePath { get; init; } = string.Empty;
+        public bool SelectedByDefault { get; init; }
+        /// <summary>Why deleting it may be unwanted; empty when there is nothing to say.</summary>
+        public string Warning { get; init; } = string.Empty;
+    }
+
+    public sealed class VaultPurgeResult
+    {
+        public string Message { get; init; } = string.Empty;
+        /// <summary>Paths not deleted (refused or failed), and a .bak that could not be refreshed.</summary>
+        public List<string> FailedPaths { get; init; } = new List<string>();
+        public string R10Notice { get; init; } = string.Empty;
+    }
+}
