@@ -367,7 +367,7 @@ namespace BriviMex.App
             string strThemeName = UiStrings.Get("theme." + m_theme, m_lang);
             ThemeToggleBtn.Content = UiStrings.Format("toolbar.theme", m_lang, strThemeName);
             HygieneBtn.Content = UiStrings.Get("toolbar.hygiene", m_lang);
-            ImportAinCertBundleBtn.Content = UiStrings.Get("cert.import_aincert", m_lang);
+            ImportFenmeLiaBundleBtn.Content = UiStrings.Get("cert.import_aincert", m_lang);
             HygieneTitleText.Text = UiStrings.Get("hygiene.title", m_lang);
             // The one label here not taken from UiStrings.
             HygieneCloseBtn.Content = m_lang == "en" ? "Close" : "Cerrar";
