@@ -14,10 +14,10 @@ namespace BriviMex.Shell
         private const string RecycleBinName = "Papelera";
 
         /// <summary>Attachments from a file above this size are added with a warning; set by the app from its settings.</summary>
-        public long WarnAttachmentBytes { get; set; } = 10L * 1024 * 1024;
+        public long WarnAttachmentBytes { get; set; } = BriviMex.Shared.UiSettings.DefaultWarnAttachmentBytes;
 
         /// <summary>Attachments from a file above this size are refused; set by the app from its settings.</summary>
-        public long MaxAttachmentBytes { get; set; } = 50L * 1024 * 1024;
+        public long MaxAttachmentBytes { get; set; } = BriviMex.Shared.UiSettings.DefaultMaxAttachmentBytes;
 
         // ---- Groups ----
 
