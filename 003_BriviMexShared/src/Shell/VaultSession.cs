@@ -240,26 +240,26 @@ namespace BriviMex.Shell
             string strAside = null;
             try
             {
-                if (HasExternalChange())
-                {
-                    if (!bMoveAside)
-                        return VaultSaveResult.Of(VaultSaveOutcome.ExternalChange,
-                            "El fichero «" + Path.GetFileName(m_strPath) + "» ha cambiado en disco desde que se abrió o se guardó; " +
-                            "no se ha escrito nada. Guarde una copia o sobrescríbalo.");
-                    if (File.Exists(m_strPath))
-                    {
-                        strAside = MakeAsidePath(m_strPath);
-                        File.Move(m_strPath, strAside);
-                    }
-                }
+                bool bChanged = HasExternalChange();
+                if (bChanged && !bMoveAside)
+                    return VaultSaveResult.Of(VaultSaveOutcome.ExternalChange,
+                        "El fichero «" + Path.GetFileName(m_strPath) + "» ha cambiado en disco desde que se abrió o se guardó; " +
+                        "no se ha escrito nada. Guarde una copia o sobrescríbalo.");
 
+                // The new file is complete on disk before the old one is moved anywhere.
                 byte[] pbFile = KdbxFile.Write(m_db, m_key);
                 using (var fs = new FileStream(strTmp, FileMode.Create, FileAccess.Write))
                 {
                     fs.Write(pbFile, 0, pbFile.Length);
                     fs.Flush(true);
                 }
-                if (File.Exists(m_strPath))
+                if (bChanged && File.Exists(m_strPath))
+                {
+                    // The changed file is kept under its own name; .bak still holds this session's last save.
+                    strAside = MakeAsidePath(m_strPath);
+                    File.Move(m_strPath, strAside);
+                }
+                else if (File.Exists(m_strPath))
                     File.Copy(m_strPath, m_strPath + ".bak", true);
                 File.Move(strTmp, m_strPath, true);
 
@@ -272,7 +272,8 @@ namespace BriviMex.Shell
             }
             catch (Exception ex)
             {
-                TryDelete(strTmp);
+                // With the file gone (moved aside), the .tmp is the newest copy: it stays for the recovery offer.
+                if (File.Exists(m_strPath)) TryDelete(strTmp);
                 return VaultSaveResult.Of(VaultSaveOutcome.Failed, "No se pudo guardar la base: " + ex.Message, strAside);
             }
             finally
