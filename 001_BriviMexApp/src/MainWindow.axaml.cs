@@ -30,7 +30,7 @@ namespace BriviMex.App;
     // Entry CRUD state
     VaultEntry       m_editingEntry;
     VaultGroup       m_editingGroup;
-    GroupPanelMode   m_groupPanelMode = GroupPanelMode.Closed;
+    GroupPanelMode   m_groupPanelMode = GroupPanelMode.None;
 
     bool             m_bPwLoadedOk;
     bool             m_bPwDirty;
