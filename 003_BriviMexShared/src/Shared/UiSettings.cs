@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -55,6 +56,9 @@ namespace BriviMex.Shared
         private static readonly JsonSerializerOptions m_opts = new JsonSerializerOptions
         {
             WriteIndented = true,
+            // The files are read by people, not put into web pages, so accented labels stay as
+            // they are instead of \uXXXX escapes.
+            Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
             PropertyNameCaseInsensitive = true,
             Converters = { new JsonStringEnumConverter() }
         };
