@@ -58,7 +58,6 @@ namespace BriviMex.Shared
 
         // Messages reach the user as they are (the window shows ex.Message), so the exceptions
         // carry no parameter name, which .NET would append in English.
-
         public static char[] Generate(PasswordGenOptions opts)
         {
             if (opts == null) throw new ArgumentNullException(nameof(opts));
