@@ -1,3 +1,4 @@
+using System;
 using System.Text;
 using BriviMex.Mcp;
 using BriviMex.Shell;
