@@ -619,7 +619,7 @@ namespace BriviMex.Mcp
 
         private VaultHygieneReport BuildHygieneReport()
         {
-            // A closed vault has nothing to analyse, so it reports Golden with a score of 100.
+            // A closed vault has nothing to analyse, so it reports Ideal with a score of 100.
             if (!m_session.IsOpen)
                 return new VaultHygieneReport { State = HygieneUiState.Ideal, Score = 100 };
 
