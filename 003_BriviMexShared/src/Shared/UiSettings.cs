@@ -24,7 +24,7 @@ namespace BriviMex.Shared
     {
         internal static string DefaultDirectory()
         {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BriviMex");
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "BriviMex");
         }
 
         public static string DefaultFilePath()

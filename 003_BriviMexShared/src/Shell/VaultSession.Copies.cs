@@ -32,7 +32,7 @@ namespace BriviMex.Shell
         public string EmergencyRecoveryDirectory
         {
             get => string.IsNullOrEmpty(m_strEmergencyDir)
-                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BriviMex")
+                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "BriviMex")
                 : m_strEmergencyDir;
             set => m_strEmergencyDir = value;
         }
