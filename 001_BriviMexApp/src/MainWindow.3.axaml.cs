@@ -735,9 +735,9 @@ public partial class MainWindow : Window
         DExpiryText.IsVisible = bHasExp;
         if (bHasExp)
         {
-            // The stored UTC expiry is converted to local time before formatting the date.
+            // The stored UTC date is shown as the editor writes and reads it, so no time zone shifts it a day.
             DExpiryText.Text = UiStrings.Get("detail.expiry", m_lang)
-                + ": " + ve.ExpiryTimeUtc.ToLocalTime().ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                + ": " + ve.ExpiryTimeUtc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
         // The meta panel is hidden when the entry has neither tags nor an expiry.
         DMetaPanel.IsVisible = bAnyTags || bHasExp;
