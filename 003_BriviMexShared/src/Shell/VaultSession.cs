@@ -122,16 +122,8 @@ namespace BriviMex.Shell
                 return new VaultOpenResult { Error = exOpen, Offers = lOffers };
             }
 
-            m_db = pd;
-            m_key = key;
-            m_strPath = strPath;
-            m_pbFileHash = SHA256.HashData(pbFile);
-            m_pbPwHash = SHA256.HashData(pw ?? Array.Empty<byte>());
-            m_pbKeyFile = pbKeyFile;
-            IsModified = false;
-
+            Adopt(pd, key, strPath, pbFile, pw, pbKeyFile);
             var lNotices = new List<string>();
-            TakeLockOrGoReadOnly();
             if (IsReadOnly) lNotices.Add(ReadOnlyReason);
             return new VaultOpenResult { Opened = true, Notices = lNotices };
         }
@@ -187,14 +179,7 @@ namespace BriviMex.Shell
                     fs.Flush(true);
                 }
 
-                m_db = pd;
-                m_key = key;
-                m_strPath = strPath;
-                m_pbFileHash = SHA256.HashData(pbFile);
-                m_pbPwHash = SHA256.HashData(pw ?? Array.Empty<byte>());
-                m_pbKeyFile = pbKeyFile;
-                IsModified = false;
-                TakeLockOrGoReadOnly();
+                Adopt(pd, key, strPath, pbFile, pw, pbKeyFile);
                 return VaultSaveResult.Of(VaultSaveOutcome.Saved, "Base creada: «" + Path.GetFileName(strPath) + "».");
             }
             catch (Exception ex)
@@ -206,6 +191,19 @@ namespace BriviMex.Shell
                 }
                 return VaultSaveResult.Of(VaultSaveOutcome.Failed, "No se pudo crear la base: " + ex.Message);
             }
+        }
+
+        /// <summary>Makes an opened or newly written database this session's, then takes the lock.</summary>
+        private void Adopt(PwDatabase pd, CompositeKey key, string strPath, byte[] pbFile, byte[] pw, byte[] pbKeyFile)
+        {
+            m_db = pd;
+            m_key = key;
+            m_strPath = strPath;
+            m_pbFileHash = SHA256.HashData(pbFile);
+            m_pbPwHash = SHA256.HashData(pw ?? Array.Empty<byte>());
+            m_pbKeyFile = pbKeyFile;
+            IsModified = false;
+            TakeLockOrGoReadOnly();
         }
 
         /// <summary>Null for no key file; a named key file that is missing is an error, never "no key file".</summary>
