@@ -52,27 +52,9 @@ namespace BriviMex.Shell
             if (string.IsNullOrWhiteSpace(path))
                 return VaultSaveResult.Of(VaultSaveOutcome.Failed, "Indique una ruta para guardar la copia.");
 
-            Interlocked.Increment(ref m_nSaving);
-            try
-            {
-                string strFull = Path.GetFullPath(path);
-                if (PathComparer.Equals(strFull, m_strPath))
-                    return VaultSaveResult.Of(VaultSaveOutcome.Failed, "La copia no puede ir sobre la propia base; elija otra ruta.");
-                VaultSaveResult rRefused = RefuseExisting(strFull);
-                if (rRefused != null) return rRefused;
-
-                WriteNewFile(strFull, KdbxFile.Write(m_db, m_key));
-                m_lCopies.Add(strFull);
-                return VaultSaveResult.Of(VaultSaveOutcome.Saved, "Copia guardada en «" + Path.GetFileName(strFull) + "».");
-            }
-            catch (Exception ex)
-            {
-                return VaultSaveResult.Of(VaultSaveOutcome.Failed, "No se pudo guardar la copia: " + ex.Message);
-            }
-            finally
-            {
-                Interlocked.Decrement(ref m_nSaving);
-            }
+            return WriteCopy(path, () => KdbxFile.Write(m_db, m_key),
+                "La copia no puede ir sobre la propia base; elija otra ruta.",
+                "Copia guardada en", "No se pudo guardar la copia: ");
         }
 
         /// <summary>After an external change: the changed file is renamed aside (AsidePath), then the vault is saved.</summary>
@@ -138,23 +120,31 @@ namespace BriviMex.Shell
             if (string.IsNullOrWhiteSpace(target))
                 return VaultSaveResult.Of(VaultSaveOutcome.Failed, "Indique dónde guardar la copia recuperada.");
 
+            return WriteCopy(target, () => data,
+                "La copia recuperada no puede guardarse encima de la base abierta; elija otra ruta.",
+                "Copia recuperada de la memoria guardada en", "No se pudo guardar la copia recuperada: ");
+        }
+
+        /// <summary>What SaveCopy and SaveMemoryEmergencyCopy share: a new file, never over the open
+        /// vault nor over an existing file, remembered as a copy this session wrote.</summary>
+        private VaultSaveResult WriteCopy(string path, Func<byte[]> fnData, string strOwnPath, string strSaved, string strFailed)
+        {
             Interlocked.Increment(ref m_nSaving);
             try
             {
-                string strFull = Path.GetFullPath(target);
+                string strFull = Path.GetFullPath(path);
                 if (m_strPath != null && PathComparer.Equals(strFull, m_strPath))
-                    return VaultSaveResult.Of(VaultSaveOutcome.Failed,
-                        "La copia recuperada no puede guardarse encima de la base abierta; elija otra ruta.");
+                    return VaultSaveResult.Of(VaultSaveOutcome.Failed, strOwnPath);
                 VaultSaveResult rRefused = RefuseExisting(strFull);
                 if (rRefused != null) return rRefused;
 
-                WriteNewFile(strFull, data);
+                WriteNewFile(strFull, fnData());
                 m_lCopies.Add(strFull);
-                return VaultSaveResult.Of(VaultSaveOutcome.Saved, "Copia recuperada de la memoria guardada en «" + Path.GetFileName(strFull) + "».");
+                return VaultSaveResult.Of(VaultSaveOutcome.Saved, strSaved + " «" + Path.GetFileName(strFull) + "».");
             }
             catch (Exception ex)
             {
-                return VaultSaveResult.Of(VaultSaveOutcome.Failed, "No se pudo guardar la copia recuperada: " + ex.Message);
+                return VaultSaveResult.Of(VaultSaveOutcome.Failed, strFailed + ex.Message);
             }
             finally
             {
