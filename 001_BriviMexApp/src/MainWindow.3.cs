@@ -86,6 +86,7 @@ namespace BriviMex.App
                 // when the key change failed partway.
                 DbProtection.Text = m_session.Protection;
                 UpdateUiState();
+                ShowSaveBanner(null);
                 if (exErr != null)
                 {
                     ChangeKeyErrorText.Text = "No se pudo cambiar la clave: " + exErr.Message;

@@ -196,6 +196,18 @@ public partial class MainWindow : Window
 			wrapper.Children.Add(tb);
 		}
 
+		if (bAddedCustom)
+		{
+			var btnRemove = new Button { Content = UiStrings.Get("attach.remove", m_lang), Margin = new Avalonia.Thickness(0, 4, 0, 0) };
+			btnRemove.Click += (_, _) =>
+			{
+				m_removedCustomKeys.Add(ft.Key);
+				var ct = EditTypeCombo.SelectedItem as TypeChoice;
+				RebuildDynamicFieldsForType(ct?.Definition ?? EntryTypeCatalog.GetById("custom", m_customTemplates), m_editingEntry);
+			};
+			wrapper.Children.Add(btnRemove);
+		}
+
 		m_dynamicEditFields.Add(df);
 		EditDynamicFieldsPanel.Children.Add(wrapper);
 	}

@@ -221,6 +221,27 @@ public sealed class BrowseEditWindowTests : IDisposable
         Click(spDetail.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "Mostrar")));
         Assert.Contains("PIN|4321|Ocultar", Texts(spDetail));
 
+        // Fields added to an entry of the plain custom type can be removed again in its form.
+        Click(Find<Button>(w, "NewEntryBtn"));
+        Find<ComboBox>(w, "EditTypeCombo").SelectedIndex = 8;
+        Set(w, "EditTitleBox", "Gimnasio");
+        Find<ComboBox>(w, "NewCustomKindCombo").SelectedIndex = 0;
+        foreach (string strKey in new[] { "Taquilla", "Cuota" })
+        {
+            Set(w, "NewCustomKeyBox", strKey);
+            Click(ByContent(w, "Añadir campo"));
+            spFields.UpdateLayout();
+            spFields.GetVisualDescendants().OfType<TextBox>().Last().Text = strKey + "-1";
+        }
+        Click(Find<Button>(w, "SaveEntryFormBtn"));
+        Click(Find<Button>(w, "EditEntryBtn"));
+        Click(spFields.GetVisualDescendants().OfType<Button>().Last(b => Equals(b.Content, "Quitar")));
+        Assert.Equal("Taquilla", Texts(spFields, true));
+        Click(Find<Button>(w, "SaveEntryFormBtn"));
+        Assert.Equal("Taquilla|Taquilla-1|Copiar", Texts(spDetail));
+        Click(Find<Button>(w, "SaveVaultBtn"));
+        Until(() => !Find<Control>(w, "UnsavedBadge").IsVisible, "saved");
+
         w.ForceClose();
         Until(() => !w.IsSessionOpen, "closed");
         MainWindow w2 = Unlock(strPath);
@@ -228,5 +249,9 @@ public sealed class BrowseEditWindowTests : IDisposable
         var cbType = Find<ComboBox>(w2, "EditTypeCombo");
         cbType.SelectedItem = cbType.Items.Cast<object>().Single(o => o.ToString() == "9. Club deportivo");
         Assert.Equal("Socio|PIN", Texts(Find<StackPanel>(w2, "EditDynamicFieldsPanel"), true));
+        Click(Find<Button>(w2, "CancelEntryFormBtn"));
+        Select(w2, "EntryList", 1);
+        Assert.Equal("Gimnasio", Text(w2, "DTitle"));
+        Assert.Equal("Taquilla|Taquilla-1|Copiar", Texts(Find<StackPanel>(w2, "DCustomFieldsList")));
     }
 }

@@ -145,6 +145,7 @@ public sealed class SafetyWindowTests : IDisposable
 
         Assert.Empty(ChangeKey(w, "mala", "nueva"));
         Assert.Equal("La contraseña maestra actual no es correcta; la clave no se ha cambiado.", Text(w, "ChangeKeyErrorText"));
+        Assert.False(Shown(w, "SaveBanner"));
         Click(Find<Button>(w, "CancelChangeKeyBtn"));
 
         CheckBox[] vBoxes = ChangeKey(w, "vieja", "nueva");
