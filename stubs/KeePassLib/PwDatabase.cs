@@ -21,10 +21,6 @@ namespace KeePassLib
     {
         public string Uuid { get; set; } = PwUuid.New();
         public string Name { get; set; } = string.Empty;
-        public DateTime CreationTime { get; set; } = DateTime.UtcNow;
-        public DateTime LastModificationTime { get; set; } = DateTime.UtcNow;
-        /// <summary>Uuid of the group this one was in before it went to the recycle bin.</summary>
-        public string PreviousParentGroup { get; set; } = string.Empty;
         public List<PwGroup> Groups { get; set; } = new List<PwGroup>();
         public List<PwEntry> Entries { get; set; } = new List<PwEntry>();
         [JsonIgnore] public PwGroup ParentGroup { get; set; }
@@ -71,7 +67,6 @@ namespace KeePassLib
         public List<string> Tags { get; set; } = new List<string>();
         public bool Expires { get; set; }
         public DateTime ExpiryTime { get; set; }
-        public DateTime CreationTime { get; set; } = DateTime.UtcNow;
         public DateTime LastModificationTime { get; set; } = DateTime.UtcNow;
         public string PreviousParentGroup { get; set; } = string.Empty;
         public List<PwEntry> History { get; set; } = new List<PwEntry>();
@@ -83,7 +78,7 @@ namespace KeePassLib
             var pe = new PwEntry
             {
                 Uuid = Uuid, Tags = new List<string>(Tags), Expires = Expires, ExpiryTime = ExpiryTime,
-                CreationTime = CreationTime, LastModificationTime = LastModificationTime
+                LastModificationTime = LastModificationTime
             };
             foreach (KeyValuePair<string, ProtectedString> kv in Strings)
                 pe.Strings[kv.Key] = new ProtectedString(kv.Value.IsProtected, (byte[])kv.Value.Utf8.Clone());

@@ -134,14 +134,8 @@ namespace BriviMex.Shared
             return GetCustomType();
         }
 
-        internal static EntryTypeDefinition GetCustomType()
-        {
-            foreach (EntryTypeDefinition d in m_vAll)
-            {
-                if (d.Id == CustomTypeId) return d;
-            }
-            throw new InvalidOperationException("Falta el tipo personalizado en el catálogo.");
-        }
+        /// <summary>The custom type closes the catalog.</summary>
+        internal static EntryTypeDefinition GetCustomType() => m_vAll[m_vAll.Length - 1];
 
         public static string MaskIban(string iban)
         {

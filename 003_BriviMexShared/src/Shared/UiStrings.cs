@@ -7,8 +7,6 @@ namespace BriviMex.Shared
     /// <summary>The window's texts in Spanish (the default) and English.</summary>
     public static class UiStrings
     {
-        private static readonly string[] m_vThemes = { "dark", "light" };
-
         // Key, Spanish, English. Every key has both texts, so a missing translation shows up as
         // the raw key instead of silently falling back to the other language.
         private static readonly Dictionary<string, string[]> m_dTexts = Build(new[,]
@@ -117,11 +115,11 @@ namespace BriviMex.Shared
                 || str.StartsWith("en_", StringComparison.Ordinal) ? "en" : "es";
         }
 
-        /// <summary>A known theme id in lower case; anything else gives "dark".</summary>
+        /// <summary>A known theme id (one with a "theme.&lt;id&gt;" name) in lower case; anything else gives "dark".</summary>
         public static string NormalizeTheme(string s)
         {
             string str = (s ?? string.Empty).Trim().ToLowerInvariant();
-            return Array.IndexOf(m_vThemes, str) >= 0 ? str : "dark";
+            return m_dTexts.ContainsKey("theme." + str) ? str : "dark";
         }
 
         private static Dictionary<string, string[]> Build(string[,] vTable)
