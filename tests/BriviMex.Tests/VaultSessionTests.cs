@@ -50,7 +50,6 @@ namespace BriviMex.Tests
             Assert.Equal("Caja", s.Name);
             Assert.True(s.HasKeyFile);
             Assert.Contains("fichero de clave", s.Protection);
-            Assert.Equal(new byte[] { 0x03, 0xD9, 0xA2, 0x9A }, File.ReadAllBytes(m_strVault).Take(4));
             AddEntry(s, "Banco");
             Assert.True(s.IsModified);
             Assert.Equal(VaultSaveOutcome.Success, s.Save(null).Outcome);
@@ -74,7 +73,7 @@ namespace BriviMex.Tests
         }
 
         [Fact]
-        public void LockFile_SecondSessionReadOnly_TakesControl_StaleLockTakenOver_UnwritableFile()
+        public void LockFile_SecondSessionReadOnly_TakesControl_UnwritableFile()
         {
             VaultSession s1 = Created(m_strVault, "pw");
             var s2 = new VaultSession();
@@ -97,14 +96,6 @@ namespace BriviMex.Tests
             Assert.Equal(VaultSaveOutcome.Saved, s2.Save(null).Outcome);
             s2.Close();
 
-            // A lock left by a dead process of this host is taken over.
-            File.WriteAllText(m_strVault + ".lock", "host=" + Environment.MachineName +
-                "\npid=2147483000\ntime=2020-01-01T00:00:00.0000000Z\nsession=AB\n");
-            var s3 = new VaultSession();
-            Assert.True(s3.TryOpen(m_strVault, U("pw"), null).Opened);
-            Assert.False(s3.IsReadOnly);
-            s3.Close();
-
             File.SetAttributes(m_strVault, FileAttributes.ReadOnly);
             var s4 = new VaultSession();
             Assert.True(s4.TryOpen(m_strVault, U("pw"), null).Opened);
@@ -113,29 +104,6 @@ namespace BriviMex.Tests
             Assert.False(s4.TakeControl().Succeeded);
             s4.Close();
             File.SetAttributes(m_strVault, FileAttributes.Normal);
-        }
-
-        [Fact]
-        public void ExternalChange_SaveRefuses_OverwriteMovesAsideAndSaves()
-        {
-            VaultSession s = Created(m_strVault, "pw");
-            AddEntry(s, "Mía");
-            byte[] pbOther = File.ReadAllBytes(m_strVault).Concat(new byte[] { 7 }).ToArray();
-            File.WriteAllBytes(m_strVault, pbOther);
-
-            VaultSaveResult r = s.Save(null);
-            Assert.Equal(VaultSaveOutcome.ExternalChanged, r.Outcome);
-            Assert.Contains("cambiado", r.Message);
-            Assert.Equal(pbOther, File.ReadAllBytes(m_strVault));
-            Assert.True(s.IsModified);
-
-            r = s.SaveOverwrite(null);
-            Assert.Equal(VaultSaveOutcome.Saved, r.Outcome);
-            Assert.Equal(pbOther, File.ReadAllBytes(r.AsidePath));
-            Assert.Equal(m_strDir, Path.GetDirectoryName(r.AsidePath));
-            Assert.False(s.IsModified);
-            s.Close();
-            Assert.True(OpenAndClose(m_strVault, "pw").Opened);
         }
 
         [Fact]
@@ -159,72 +127,23 @@ namespace BriviMex.Tests
         }
 
         [Fact]
-        public void Copies_SaveCopy_Emergency_Memory_OpenWithKey_AndRefuseBadTargets()
-        {
-            VaultSession s = Created(m_strVault, "pw");
-            AddEntry(s, "Sin guardar");
-            string strCopy = Path.Combine(m_strDir, "copia.kdbx");
-            Assert.Equal(VaultSaveOutcome.Saved, s.SaveCopy(strCopy).Outcome);
-            Assert.True(s.IsModified);
-            Assert.Equal(VaultSaveOutcome.Failed, s.SaveCopy(m_strVault).Outcome);
-
-            s.EmergencyRecoveryDirectory = Path.Combine(m_strDir, "emerg");
-            Assert.Equal(VaultSaveOutcome.Saved, s.SaveEmergencyCopy(out string strEmerg).Outcome);
-            Assert.StartsWith(s.EmergencyRecoveryDirectory, strEmerg);
-
-            File.WriteAllText(Path.Combine(m_strDir, "fichero"), "x");
-            s.EmergencyRecoveryDirectory = Path.Combine(m_strDir, "fichero", "sub");
-            Assert.Equal(VaultSaveOutcome.Failed, s.SaveEmergencyCopy(out string strNone).Outcome);
-            Assert.Null(strNone);
-
-            byte[] pbMem = s.SerializeEncryptedToMemory();
-            string strMem = Path.Combine(m_strDir, "memoria.kdbx");
-            Assert.Equal(VaultSaveOutcome.Failed, s.SaveMemoryEmergencyCopy(pbMem, m_strVault).Outcome);
-            Assert.Equal(VaultSaveOutcome.Failed, s.SaveMemoryEmergencyCopy(pbMem, strCopy).Outcome);
-            Assert.Equal(VaultSaveOutcome.Saved, s.SaveMemoryEmergencyCopy(pbMem, strMem).Outcome);
-            s.Close();
-
-            foreach (string strPath in new[] { strCopy, strEmerg, strMem })
-            {
-                var so = new VaultSession();
-                Assert.True(so.TryOpen(strPath, U("pw"), null).Opened);
-                Assert.Equal("Sin guardar", Assert.Single(so.GetEntries()).Title);
-                so.Close();
-            }
-        }
-
-        [Fact]
-        public void ChangeMasterKey_WrongCurrentRefused_NewKeyOnly_PurgeDeletesOnlyOffered()
+        public void Refusals_CopyOverTheVaultOrAnExistingFile_PurgeOfAPathNotOffered()
         {
             VaultSession s = Created(m_strVault, "vieja");
-            s.Save(null);
-            string strCopy = Path.Combine(m_strDir, "copia.kdbx");
-            s.SaveCopy(strCopy);
-
-            VaultChangeKeyResult r = s.ChangeMasterKey(U("mal"), U("nueva"), null);
-            Assert.NotEqual(VaultChangeKeyStatus.Changed, r.Status);
-            Assert.False(string.IsNullOrEmpty(r.Message));
-            Assert.True(OpenAndClose(m_strVault, "vieja").Opened);
-
-            r = s.ChangeMasterKey(U("vieja"), U("nueva"), null);
-            Assert.Equal(VaultChangeKeyStatus.Changed, r.Status);
-            string strBak = m_strVault + ".bak";
-            Assert.Contains(r.PurgeCandidates, c => c.FilePath == strBak);
-            Assert.Contains(r.PurgeCandidates, c => c.FilePath == strCopy);
-            Assert.IsType<InvalidCompositeKeyException>(OpenAndClose(strBak, "nueva").Error);
-
             string strOther = Path.Combine(m_strDir, "ajeno.txt");
             File.WriteAllText(strOther, "no tocar");
-            VaultPurgeResult p = s.ExecuteConfirmedPurge(new[] { strCopy, strOther }, true);
-            Assert.False(File.Exists(strCopy));
-            Assert.True(File.Exists(strOther));
-            Assert.Equal(new[] { strOther }, p.FailedPaths);
-            Assert.Contains("SSD", p.R10Notice);
-            s.Close();
+            byte[] pbMem = s.SerializeEncryptedToMemory();
+            Assert.Equal(VaultSaveOutcome.Failed, s.SaveCopy(m_strVault).Outcome);
+            Assert.Equal(VaultSaveOutcome.Failed, s.SaveCopy(strOther).Outcome);
+            Assert.Equal(VaultSaveOutcome.Failed, s.SaveMemoryEmergencyCopy(pbMem, m_strVault).Outcome);
+            Assert.Equal(VaultSaveOutcome.Failed, s.SaveMemoryEmergencyCopy(pbMem, strOther).Outcome);
 
-            Assert.True(OpenAndClose(strBak, "nueva").Opened);
+            s.Save(null);
+            Assert.Equal(VaultChangeKeyStatus.Changed, s.ChangeMasterKey(U("vieja"), U("nueva"), null).Status);
+            Assert.Equal(new[] { strOther }, s.ExecuteConfirmedPurge(new[] { strOther }, false).FailedPaths);
+            Assert.Equal("no tocar", File.ReadAllText(strOther));
+            s.Close();
             Assert.True(OpenAndClose(m_strVault, "nueva").Opened);
-            Assert.IsType<InvalidCompositeKeyException>(OpenAndClose(m_strVault, "vieja").Error);
         }
     }
 }

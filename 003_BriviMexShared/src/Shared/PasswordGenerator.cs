@@ -163,16 +163,9 @@ namespace BriviMex.Shared
                 if (s == null)
                     throw new InvalidOperationException("Falta la lista de palabras incrustada.");
                 using StreamReader sr = new StreamReader(s, Encoding.UTF8);
-                // Duplicates would make some words likelier than others, so the list is made
-                // distinct while it is read.
-                HashSet<string> hsSeen = new HashSet<string>(StringComparer.Ordinal);
                 List<string> lWords = new List<string>();
                 string strLine;
-                while ((strLine = sr.ReadLine()) != null)
-                {
-                    string strWord = strLine.Trim().ToLowerInvariant();
-                    if (strWord.Length > 0 && hsSeen.Add(strWord)) lWords.Add(strWord);
-                }
+                while ((strLine = sr.ReadLine()) != null) lWords.Add(strLine);
                 m_vWords = lWords.ToArray();
                 return m_vWords;
             }

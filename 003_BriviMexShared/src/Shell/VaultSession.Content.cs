@@ -49,7 +49,6 @@ namespace BriviMex.Shell
             PwGroup pg = ResolveGroup(g, false);
             if (moveTo != null) MoveGroup(g, moveTo);
             pg.Name = strName;
-            pg.LastModificationTime = DateTime.UtcNow;
             MarkModified();
             return new VaultGroup(pg, m_db);
         }
@@ -70,7 +69,6 @@ namespace BriviMex.Shell
             if (pg.ParentGroup != pgTo)
             {
                 pgTo.AddGroup(pg);
-                pg.LastModificationTime = DateTime.UtcNow;
                 MarkModified();
             }
             return new VaultGroup(pg, m_db);
@@ -92,7 +90,6 @@ namespace BriviMex.Shell
                 MarkModified();
                 return VaultDeleteOutcome.Deleted;
             }
-            pg.PreviousParentGroup = pg.ParentGroup.Uuid;
             GetOrCreateRecycleBin().AddGroup(pg);
             MarkModified();
             return VaultDeleteOutcome.MovedToRecycleBin;
@@ -268,15 +265,6 @@ namespace BriviMex.Shell
                 };
             }
             byte[] pbData = File.ReadAllBytes(path);
-            if (pbData.LongLength > MaxAttachmentBytes)
-            {
-                return new VaultAttachmentResult
-                {
-                    ExceedsLimit = true,
-                    Message = "«" + strName + "» ha crecido hasta " + FormatBytes(pbData.LongLength)
-                        + " y supera el límite de " + FormatBytes(MaxAttachmentBytes) + " para adjuntos; no se ha adjuntado."
-                };
-            }
             pe.Binaries[strName] = pbData;
             pe.LastModificationTime = DateTime.UtcNow;
             MarkModified();
@@ -483,16 +471,7 @@ namespace BriviMex.Shell
                 if (f.TypeId.Trim().Length == 0) pe.Strings.Remove(VaultEntry.TypeKey);
                 else SetString(pe, VaultEntry.TypeKey, f.TypeId.Trim());
             }
-            if (f.Tags != null)
-            {
-                List<string> lTags = new List<string>();
-                foreach (string strTag in f.Tags)
-                {
-                    string strT = (strTag ?? string.Empty).Trim();
-                    if (strT.Length > 0 && !lTags.Contains(strT)) lTags.Add(strT);
-                }
-                pe.Tags = lTags;
-            }
+            if (f.Tags != null) pe.Tags = new List<string>(f.Tags);
             pe.Expires = f.Expires;
             if (f.ExpiryTimeUtc.HasValue)
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
@@ -172,12 +171,7 @@ namespace BriviMex.Shell
                 pd.RootGroup.Name = Path.GetFileNameWithoutExtension(strPath);
                 key = new CompositeKey(pw, pbKeyFile);
                 byte[] pbFile = KdbxFile.Write(pd, key);
-                // CreateNew: a file that appeared since the check above is not overwritten.
-                using (var fs = new FileStream(strPath, FileMode.CreateNew, FileAccess.Write))
-                {
-                    fs.Write(pbFile, 0, pbFile.Length);
-                    fs.Flush(true);
-                }
+                WriteNewFile(strPath, pbFile);
 
                 Adopt(pd, key, strPath, pbFile, pw, pbKeyFile);
                 return VaultSaveResult.Of(VaultSaveOutcome.Saved, "Base creada: «" + Path.GetFileName(strPath) + "».");
@@ -368,14 +362,6 @@ namespace BriviMex.Shell
             }
 
             LockHolder holder = ReadLockHolder();
-            if (holder != null && holder.IsStaleOnThisHost())
-            {
-                // The process that wrote it is gone from this machine: nobody else is editing.
-                if (WriteOwnLock()) return;
-                SetUnwritable("No se puede escribir el fichero de bloqueo junto a «" + Path.GetFileName(m_strPath) + "»; se ha abierto en solo lectura.");
-                return;
-            }
-
             IsReadOnly = true;
             CanTakeControl = true;
             ReadOnlyReason = holder != null
@@ -471,7 +457,7 @@ namespace BriviMex.Shell
             public DateTime TimeUtc;
             public string SessionId = string.Empty;
 
-            /// <summary>Null when a field is missing: a half-written or foreign lock is not taken over.</summary>
+            /// <summary>Null when a field is missing: a half-written or foreign lock.</summary>
             public static LockHolder Parse(string strText)
             {
                 var h = new LockHolder();
@@ -491,25 +477,6 @@ namespace BriviMex.Shell
                 if (h.Host.Length == 0 || !bPid || !bTime || h.SessionId.Length == 0) return null;
                 h.TimeUtc = h.TimeUtc.ToUniversalTime();
                 return h;
-            }
-
-            public bool IsStaleOnThisHost()
-            {
-                if (!string.Equals(Host, Environment.MachineName, StringComparison.OrdinalIgnoreCase)) return false;
-                if (Pid == Environment.ProcessId) return false;
-                try
-                {
-                    using (Process p = Process.GetProcessById(Pid))
-                        return p.HasExited;
-                }
-                catch (ArgumentException)
-                {
-                    return true;
-                }
-                catch (InvalidOperationException)
-                {
-                    return true;
-                }
             }
         }
     }
