@@ -21,17 +21,6 @@ public sealed class AppWindowTests : IDisposable
 
     public void Dispose() => m_t.Dispose();
 
-    private static bool Shown(Window w, string strName) => Find<Control>(w, strName).IsVisible;
-
-    /// <summary>An unsaved change made through the entry editor.</summary>
-    private static void AddEntry(Window w, string strTitle)
-    {
-        Click(Find<Button>(w, "NewEntryBtn"));
-        Find<TextBox>(w, "EditTitleBox").Text = strTitle;
-        Click(Find<Button>(w, "SaveEntryFormBtn"));
-        Assert.True(Shown(w, "UnsavedBadge"));
-    }
-
     [AvaloniaFact]
     public void StartOpensOnUnlockViewInSettingsLanguageAndThemeWithCommandLinePath()
     {
@@ -60,7 +49,7 @@ public sealed class AppWindowTests : IDisposable
         Type(Find<Control>(w, "NewPwBox"), "una-clave");
         Type(Find<Control>(w, "NewPwConfirmBox"), "otra-clave");
         Click(Find<Button>(w, "CreateBtn"));
-        Assert.Equal("Las contraseñas no coinciden; escríbalas de nuevo.", Find<TextBlock>(w, "CreateErrorText").Text);
+        Assert.Equal("Las contraseñas no coinciden; escríbalas de nuevo.", Text(w, "CreateErrorText"));
         Assert.True(Shown(w, "CreateErrorText"));
         Assert.False(File.Exists(strPath));
 
@@ -82,13 +71,11 @@ public sealed class AppWindowTests : IDisposable
         Type(Find<Control>(w, "PwBox"), "incorrecta");
         Click(Find<Button>(w, "UnlockBtn"));
         Until(() => Shown(w, "ErrorText"), "error text");
-        Assert.Equal("Clave incorrecta.", Find<TextBlock>(w, "ErrorText").Text);
+        Assert.Equal("Clave incorrecta.", Text(w, "ErrorText"));
         Until(() => !w.IsSessionOpen, "failed open closed");
         Assert.False(Shown(w, "VaultView"));
 
-        Type(Find<Control>(w, "PwBox"), "correcta");
-        Click(Find<Button>(w, "UnlockBtn"));
-        Until(() => Shown(w, "VaultView"), "vault view");
+        Unlock(w, "correcta");
     }
 
     [AvaloniaFact]
@@ -99,7 +86,7 @@ public sealed class AppWindowTests : IDisposable
 
         w.KeyPress(Key.L, RawInputModifiers.Control, PhysicalKey.L, "l");
         Assert.True(Shown(w, "UnsavedClosePanel"));
-        Assert.Contains("bloquear", Find<TextBlock>(w, "UnsavedCloseText").Text);
+        Assert.Contains("bloquear", Text(w, "UnsavedCloseText"));
         Click(Find<Button>(w, "UnsavedCancelBtn"));
         Assert.False(Shown(w, "UnsavedClosePanel"));
         Assert.True(Shown(w, "VaultView") && w.IsSessionOpen);
@@ -118,7 +105,7 @@ public sealed class AppWindowTests : IDisposable
         AddEntry(w, "Correo");
         w.IdleLockDelay = TimeSpan.FromMilliseconds(300);
         Until(() => !w.IsSessionOpen && Shown(w, "UnlockView"), "auto-lock");
-        Assert.Equal("Bloqueo automático: cambios guardados automáticamente en la base.", Find<TextBlock>(w, "ErrorText").Text);
+        Assert.Equal("Bloqueo automático: cambios guardados automáticamente en la base.", Text(w, "ErrorText"));
         Assert.Equal(new[] { "Correo" }, TitlesOnDisk(strPath, "clave"));
     }
 
@@ -130,7 +117,7 @@ public sealed class AppWindowTests : IDisposable
         w.Close();
         Assert.True(w.IsVisible);
         Assert.True(Shown(w, "UnsavedClosePanel"));
-        Assert.Contains("cerrar", Find<TextBlock>(w, "UnsavedCloseText").Text);
+        Assert.Contains("cerrar", Text(w, "UnsavedCloseText"));
 
         Click(Find<Button>(w, "UnsavedDiscardBtn"));
         Until(() => !w.IsVisible && !w.IsSessionOpen, "closed");

@@ -27,31 +27,15 @@ public sealed class BrowseEditWindowTests : IDisposable
     private static byte[] U(string s) => Encoding.UTF8.GetBytes(s);
 
     /// <summary>Two groups, three entries of three types made in this order, then the window unlocked on them.</summary>
-    private MainWindow Seeded()
+    private MainWindow Seeded() => m_t.UnlockedOn(m_t.CreateVault("pw", "v.kdbx", s =>
     {
-        string strPath = Path.Combine(m_t.Dir, "v.kdbx");
-        var s = new VaultSession();
-        s.Create(strPath, U("pw"), null);
         VaultGroup gB = s.CreateGroup(null, "Bancos"), gC = s.CreateGroup(null, "Correo");
         s.CreateEntry(gB, new VaultEntryFields { Title = "Banco Sur", UserName = "ana", Url = "https://sur.example",
             Tags = new List<string> { "finanzas" }, Expires = true, ExpiryTimeUtc = new DateTime(2031, 5, 1, 12, 0, 0, DateTimeKind.Utc),
             CustomFields = new Dictionary<string, string> { ["Cliente"] = "C-77" } }, U("s3creta!"));
         s.CreateEntry(gB, new VaultEntryFields { Title = "Caja Norte", UserName = "luis", TypeId = "certificate" }, U("x"));
         s.CreateEntry(gC, new VaultEntryFields { Title = "Agenda", UserName = "eva", TypeId = "note" }, U("y"));
-        s.Save(null);
-        s.Close();
-        return Unlock(strPath);
-    }
-
-    private MainWindow Unlock(string strPath)
-    {
-        MainWindow w = m_t.Open();
-        w.SetDatabasePath(strPath);
-        Type(Find<Control>(w, "PwBox"), "pw");
-        Click(Find<Button>(w, "UnlockBtn"));
-        Until(() => Find<Control>(w, "VaultView").IsVisible, "vault view");
-        return w;
-    }
+    }), "pw");
 
     /// <summary>The texts a control shows (only its labels when asked), joined with "|".</summary>
     private static string Texts(Control c, bool bLabels = false)
@@ -75,8 +59,6 @@ public sealed class BrowseEditWindowTests : IDisposable
 
     /// <summary>TextChanged arrives through the dispatcher.</summary>
     private static void Jobs() => Dispatcher.UIThread.RunJobs();
-
-    private static string Text(Window w, string strName) => Find<TextBlock>(w, strName).Text;
 
     private static void Select(Window w, string strList, int i) => Find<ListBox>(w, strList).SelectedIndex = i;
 
@@ -158,7 +140,7 @@ public sealed class BrowseEditWindowTests : IDisposable
         Set(w, "EditExpiryBox", "2030-02-28");
 
         Click(ByContent(w, "Opciones…"));
-        Assert.True(Find<Control>(w, "EditGenPopover").IsVisible);
+        Assert.True(Shown(w, "EditGenPopover"));
         Set(w, "GenLengthBox", "2");
         Click(ByContent(w, "Generar contraseña"));
         Assert.Equal("La longitud debe estar entre 4 y 256 caracteres.", Text(w, "EntryFormErrorText"));
@@ -240,11 +222,11 @@ public sealed class BrowseEditWindowTests : IDisposable
         Click(Find<Button>(w, "SaveEntryFormBtn"));
         Assert.Equal("Taquilla|Taquilla-1|Copiar", Texts(spDetail));
         Click(Find<Button>(w, "SaveVaultBtn"));
-        Until(() => !Find<Control>(w, "UnsavedBadge").IsVisible, "saved");
+        Until(() => !Shown(w, "UnsavedBadge"), "saved");
 
         w.ForceClose();
         Until(() => !w.IsSessionOpen, "closed");
-        MainWindow w2 = Unlock(strPath);
+        MainWindow w2 = m_t.UnlockedOn(strPath, "pw");
         Click(Find<Button>(w2, "NewEntryBtn"));
         var cbType = Find<ComboBox>(w2, "EditTypeCombo");
         cbType.SelectedItem = cbType.Items.Cast<object>().Single(o => o.ToString() == "9. Club deportivo");

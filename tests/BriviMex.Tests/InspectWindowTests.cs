@@ -30,21 +30,7 @@ public sealed class InspectWindowTests : IDisposable
     private static byte[] U(string str) => Encoding.UTF8.GetBytes(str);
 
     /// <summary>A window unlocked on a vault the session filled and saved first.</summary>
-    private MainWindow Filled(Action<VaultSession> fill)
-    {
-        string strPath = m_t.CreateVault(Pw);
-        var s = new VaultSession();
-        Assert.True(s.TryOpen(strPath, U(Pw), null).Opened);
-        fill(s);
-        Assert.Equal(VaultSaveOutcome.Saved, s.Save(null).Outcome);
-        s.Close();
-        MainWindow w = m_t.Open();
-        w.SetDatabasePath(strPath);
-        Type(Find<Control>(w, "PwBox"), Pw);
-        Click(Find<Button>(w, "UnlockBtn"));
-        Until(() => Find<Control>(w, "VaultView").IsVisible, "vault view");
-        return w;
-    }
+    private MainWindow Filled(Action<VaultSession> fill) => m_t.UnlockedOn(m_t.CreateVault(Pw, fill: fill), Pw);
 
     private static VaultEntry Add(VaultSession s, string strTitle, string strPw, string strNotes = null,
         DateTime? dtExpiry = null, string strTotp = null) =>
@@ -56,8 +42,6 @@ public sealed class InspectWindowTests : IDisposable
         var lb = Find<ListBox>(w, "EntryList");
         lb.SelectedItem = lb.Items.Cast<VaultEntry>().Single(e => e.Title == strTitle);
     }
-
-    private static string Text(Window w, string strName) => Find<TextBlock>(w, strName).Text;
 
     private static X509Certificate2 SelfSigned(string strCn)
     {

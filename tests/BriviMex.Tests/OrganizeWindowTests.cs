@@ -19,7 +19,7 @@ public sealed class OrganizeWindowTests : IDisposable
 
     public void Dispose() => m_t.Dispose();
 
-    private static string Banner(Window w) => Find<TextBlock>(w, "SaveBannerText").Text;
+    private static string Banner(Window w) => Text(w, "SaveBannerText");
 
     private static string[] Groups(Window w) =>
         Find<ListBox>(w, "GroupList").Items.OfType<GroupRow>().Select(r => r.Group.Depth + r.Name + " " + r.Count).ToArray();
@@ -59,7 +59,7 @@ public sealed class OrganizeWindowTests : IDisposable
         Click(Find<Button>(w, bEdit ? "EditEntryBtn" : "NewEntryBtn"));
         Find<TextBox>(w, "EditTitleBox").Text = strTitle;
         Click(Find<Button>(w, "SaveEntryFormBtn"));
-        Assert.Equal(strTitle, Find<TextBlock>(w, "DTitle").Text);
+        Assert.Equal(strTitle, Text(w, "DTitle"));
     }
 
     /// <summary>The button with this text in the row (attachment, history or bin row) whose label starts with strLabel.</summary>
@@ -117,8 +117,8 @@ public sealed class OrganizeWindowTests : IDisposable
         Click(Find<Button>(w, "MoveGroupBtn"));
         Choose(w, "GroupParentCombo", "Bravo");
         Click(Find<Button>(w, "SaveGroupBtn"));
-        Assert.True(Find<Control>(w, "GroupEditPanel").IsVisible);
-        Assert.Contains("dentro de sí mismo", Find<TextBlock>(w, "GroupErrorText").Text);
+        Assert.True(Shown(w, "GroupEditPanel"));
+        Assert.Contains("dentro de sí mismo", Text(w, "GroupErrorText"));
         Click(ByContent(w, "Cancelar"));
 
         SelectGroup(w, "Bravo");
@@ -152,7 +152,7 @@ public sealed class OrganizeWindowTests : IDisposable
         Click(Find<Button>(w, "EmptyTrashBtn"));
         Assert.Equal("Papelera vaciada (1 elementos eliminados definitivamente).", Banner(w));
         Assert.Empty(spRows.Children);
-        Assert.True(Find<Control>(w, "RecycleBinEmptyText").IsVisible);
+        Assert.True(Shown(w, "RecycleBinEmptyText"));
     }
 
     [AvaloniaFact]
@@ -191,7 +191,7 @@ public sealed class OrganizeWindowTests : IDisposable
 
         Click(RowButton(spAtt, "nota.txt", "attach.remove"));
         Assert.Equal(2, spAtt.Children.Count);
-        Assert.Equal(UiStrings.Format("detail.attachments", "es", 2), Find<TextBlock>(w, "DAttachmentsLabel").Text);
+        Assert.Equal(UiStrings.Format("detail.attachments", "es", 2), Text(w, "DAttachmentsLabel"));
 
         // Over the settings' warning size: added with the warning; over the limit: refused with the message.
         Attach(F("medio.bin", new byte[1500]));
@@ -210,14 +210,14 @@ public sealed class OrganizeWindowTests : IDisposable
         SaveEntry(w, "Segunda", true);
         SaveEntry(w, "Tercera", true);
         StackPanel spHist = Find<StackPanel>(w, "DHistoryList");
-        Assert.True(Find<Control>(w, "DHistorySection").IsVisible);
+        Assert.True(Shown(w, "DHistorySection"));
         Assert.Equal(2, spHist.Children.Count);
         string[] aRows = spHist.Children.Select(c => ((Panel)c).Children.OfType<TextBlock>().First().Text).ToArray();
         Assert.Contains(" · Primera (0 adj.)", aRows[0]);
         Assert.Contains(" · Segunda (0 adj.)", aRows[1]);
 
         Click(((Panel)spHist.Children[0]).Children.OfType<Button>().Single());
-        Assert.Equal("Primera", Find<TextBlock>(w, "DTitle").Text);
+        Assert.Equal("Primera", Text(w, "DTitle"));
         Assert.Equal(new[] { "Primera" }, Titles(w));
         Assert.Equal("Versión restaurada del historial.", Banner(w));
         Assert.Equal(3, spHist.Children.Count);

@@ -21,24 +21,6 @@ public sealed class SafetyWindowTests : IDisposable
 
     public void Dispose() => m_t.Dispose();
 
-    private static bool Shown(Window w, string strName) => Find<Control>(w, strName).IsVisible;
-
-    private static string Text(Window w, string strName) => Find<TextBlock>(w, strName).Text;
-
-    private static void AddEntry(Window w, string strTitle)
-    {
-        Click(Find<Button>(w, "NewEntryBtn"));
-        Find<TextBox>(w, "EditTitleBox").Text = strTitle;
-        Click(Find<Button>(w, "SaveEntryFormBtn"));
-    }
-
-    private static void Unlock(Window w, string strPw)
-    {
-        Type(Find<Control>(w, "PwBox"), strPw);
-        Click(Find<Button>(w, "UnlockBtn"));
-        Until(() => Shown(w, "VaultView"), "vault view");
-    }
-
     /// <summary>Another program writes a different vault (same password) over the file.</summary>
     private void ChangeOutside(string strPath) =>
         File.Copy(m_t.CreateVault("clave", Guid.NewGuid().ToString("N") + ".kdbx"), strPath, true);
@@ -105,9 +87,7 @@ public sealed class SafetyWindowTests : IDisposable
     public void SecondWindowIsReadOnlyUntilItTakesControl()
     {
         m_t.Unlocked("clave", out string strPath);
-        MainWindow w2 = m_t.Open();
-        w2.SetDatabasePath(strPath);
-        Unlock(w2, "clave");
+        MainWindow w2 = m_t.UnlockedOn(strPath, "clave");
         Assert.True(Shown(w2, "ReadOnlyBanner"));
         Assert.Contains("abierta en otra sesión", Text(w2, "ReadOnlyBannerText"));
         Assert.False(Find<Button>(w2, "NewEntryBtn").IsEnabled);

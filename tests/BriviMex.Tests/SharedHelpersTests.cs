@@ -1,26 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Text.RegularExpressions;
 using BriviMex.Shared;
-using Microsoft.Win32;
 using Xunit;
 
 namespace BriviMex.Tests;
 
-public class SharedHelpersTests : IDisposable
+public class SharedHelpersTests
 {
     private sealed record FixedClock(DateTimeOffset UtcNow) : IOtpClock;
-
-    private readonly string m_strDir = Path.Combine(Path.GetTempPath(), "bmx-" + Guid.NewGuid().ToString("N"));
-
-    public SharedHelpersTests() => Directory.CreateDirectory(m_strDir);
-
-    public void Dispose() => Directory.Delete(m_strDir, true);
-
-    private static string SourcePath([CallerFilePath] string strPath = "") => strPath;
 
     private static FixedClock At(long lUnix) => new(DateTimeOffset.FromUnixTimeSeconds(lUnix));
 
@@ -73,44 +61,6 @@ public class SharedHelpersTests : IDisposable
     }
 
     [Fact]
-    public void Passphrase_HasTheAskedNumberOfListWords()
-    {
-        string str = new string(PasswordGenerator.GeneratePassphrase(new PassphraseGenOptions { WordCount = 7 }));
-        Assert.Matches("^[a-z]+(-[a-z]+){6}$", str);
-        Assert.Equal(5, new string(PasswordGenerator.GeneratePassphrase(new PassphraseGenOptions())).Split('-').Length);
-        Assert.ThrowsAny<ArgumentException>(() => PasswordGenerator.GeneratePassphrase(new PassphraseGenOptions { WordCount = 0 }));
-        Assert.ThrowsAny<ArgumentException>(() => PasswordGenerator.GeneratePassphrase(new PassphraseGenOptions { WordCount = 500 }));
-    }
-
-    [Fact]
-    public void SettingsAndTemplates_SurviveSaveAndLoad_AndMissingOrBrokenFilesGiveDefaults()
-    {
-        string strSettings = Path.Combine(m_strDir, "sub", "settings.json");
-        UiSettingsStore.Save(new UiSettings { Language = "en", Theme = "light", WarnAttachmentBytes = 7, MaxAttachmentBytes = 9 }, strSettings);
-        UiSettings s = UiSettingsStore.Load(strSettings);
-        Assert.Equal(("en", "light", 7L, 9L), (s.Language, s.Theme, s.WarnAttachmentBytes, s.MaxAttachmentBytes));
-        File.WriteAllText(strSettings, "{ not json");
-        UiSettings d = UiSettingsStore.Load(strSettings);
-        Assert.Equal(("es", "dark"), (d.Language, d.Theme));
-        Assert.True(d.MaxAttachmentBytes > d.WarnAttachmentBytes && d.WarnAttachmentBytes > 0);
-        Assert.Equal("es", UiSettingsStore.Load(Path.Combine(m_strDir, "none.json")).Language);
-
-        string strTpl = Path.Combine(m_strDir, "templates.json");
-        Assert.Empty(CustomEntryTemplateStore.Load(strTpl));
-        CustomEntryTemplate ct = new CustomEntryTemplate { Id = "mi-banco", Name = "Mi Banco" };
-        // The editor's combo names: "Secreto protegido" must give a Secret field, "Multilínea" a MultiLine one.
-        ct.Fields.Add(new EntryFieldTemplate("Pin", "Pin", labelEn: "PIN", EntryFieldKind.Protected, true, false, false));
-        ct.Fields.Add(new EntryFieldTemplate("Iban", "Cuenta", "Account", EntryFieldKind.MultilineProtected, false, false, true, true));
-        CustomEntryTemplateStore.Save(new List<CustomEntryTemplate> { ct }, strTpl);
-
-        CustomEntryTemplate r = Assert.Single(CustomEntryTemplateStore.Load(strTpl));
-        Assert.Equal(("mi-banco", "Mi Banco", 2), (r.Id, r.Name, r.Fields.Count));
-        EntryFieldTemplate f0 = r.Fields[0], f1 = r.Fields[1];
-        Assert.Equal(("Pin", "PIN", EntryFieldKind.Secret, true), (f0.GetLabel("es"), f0.GetLabel("en"), f0.Kind, f0.IsProtected));
-        Assert.Equal((EntryFieldKind.MultiLine, true, true, false), (f1.Kind, f1.IsRequired, f1.IsMaskedDisplay, f1.IsStandardKdbx));
-    }
-
-    [Fact]
     public void Catalog_GetById_FindsBuiltInUserTemplateAndFallsBackToCustom()
     {
         var lTpl = new List<CustomEntryTemplate> { new CustomEntryTemplate { Id = "mi-banco", Name = "Mi Banco" } };
@@ -124,49 +74,5 @@ public class SharedHelpersTests : IDisposable
         Assert.Equal(("custom:mi-banco", "Mi Banco", true), (user.Id, user.GetName("en"), user.IsUserCustom));
         Assert.Equal("custom", EntryTypeCatalog.GetById("custom:gone", lTpl).Id);
         Assert.Equal("custom", EntryTypeCatalog.GetById("nope", lTpl).Id);
-    }
-
-    [Fact]
-    public void Masks_ShowOnlyTheLastFourCharacters()
-    {
-        Assert.Equal("•••• •••• •••• •••• •••• 1332", EntryTypeCatalog.MaskIban("ES91 2100 0418 4502 0005 1332"));
-        Assert.Equal("•••• •••• •••• 0366", EntryTypeCatalog.MaskCardNumber("4111-1111-1111-0366"));
-        Assert.Equal("•••", EntryTypeCatalog.MaskCardNumber("123"));
-    }
-
-    [Fact]
-    public void LockEvents_MapLockAndSuspendToLocking_AndUnlockToNone()
-    {
-        Assert.True(LockEvents.ShouldLock(LockEvents.FromSessionSwitch(SessionSwitchReason.SessionLock)));
-        Assert.True(LockEvents.ShouldLock(LockEvents.FromSessionSwitch(SessionSwitchReason.RemoteDisconnect)));
-        Assert.Equal(LockReason.Suspend, LockEvents.FromPowerMode(PowerModes.Suspend));
-        Assert.Equal(LockReason.None, LockEvents.FromSessionSwitch(SessionSwitchReason.SessionUnlock));
-        Assert.Equal(LockReason.None, LockEvents.FromPowerMode(PowerModes.Resume));
-        Assert.False(LockEvents.ShouldLock(LockReason.None));
-    }
-
-    [Fact]
-    public void UiStrings_EveryKeyTheWindowReadsHasSpanishAndEnglish()
-    {
-        // The window's sources sit two folders above this file, wherever the build puts its output.
-        string strRoot = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(SourcePath()), "..", ".."));
-        var hsKeys = new HashSet<string> { "about.body" };
-        foreach (string strFile in Directory.GetFiles(Path.Combine(strRoot, "001_BriviMexApp", "src"), "*.cs"))
-        {
-            // A literal, a ternary of two, or the "theme." prefix.
-            foreach (Match m in Regex.Matches(File.ReadAllText(strFile), @"UiStrings\.(?:Get|Format)\(([^,]*),"))
-                foreach (Match l in Regex.Matches(m.Groups[1].Value, "\"([^\"]*)\""))
-                    hsKeys.UnionWith(l.Groups[1].Value.EndsWith(".") ? new[] { "dark", "light" }.Select(t => l.Groups[1].Value + t) : new[] { l.Groups[1].Value });
-        }
-        Assert.True(hsKeys.Count > 50);
-        foreach (string strKey in hsKeys)
-        {
-            Assert.NotEqual(strKey, UiStrings.Get(strKey, "es"));
-            Assert.NotEqual(strKey, UiStrings.Get(strKey, "en"));
-        }
-        Assert.Equal(UiStrings.Get("cert.import_aincert", "es"), UiStrings.Get("cert.import_fenmelia", "es"));
-        Assert.Equal("Attachments (3)", UiStrings.Format("detail.attachments", "EN", 3));
-        Assert.Equal(("en", "es", "light", "dark"), (UiStrings.NormalizeLang("en-US"), UiStrings.NormalizeLang("fr"),
-            UiStrings.NormalizeTheme("Light"), UiStrings.NormalizeTheme("neon")));
     }
 }

@@ -56,26 +56,47 @@ public sealed class WindowTestSupport : IDisposable
         return w;
     }
 
-    /// <summary>A vault made through the session, closed again; returns its path.</summary>
-    public string CreateVault(string strPw, string strName = "boveda.kdbx")
+    /// <summary>A vault made (and filled, when asked) through the session, closed again; returns its path.</summary>
+    public string CreateVault(string strPw, string strName = "boveda.kdbx", Action<VaultSession> fill = null)
     {
         string strPath = Path.Combine(Dir, strName);
         var s = new VaultSession();
         Assert.Equal(VaultSaveOutcome.Saved, s.Create(strPath, Encoding.UTF8.GetBytes(strPw), null).Outcome);
+        if (fill != null)
+        {
+            fill(s);
+            Assert.Equal(VaultSaveOutcome.Saved, s.Save(null).Outcome);
+        }
         s.Close();
         return strPath;
     }
 
     /// <summary>A window unlocked on a new vault through the unlock view.</summary>
-    public MainWindow Unlocked(string strPw, out string strPath)
+    public MainWindow Unlocked(string strPw, out string strPath) => UnlockedOn(strPath = CreateVault(strPw), strPw);
+
+    /// <summary>A new window unlocked on the vault at strPath through the unlock view.</summary>
+    public MainWindow UnlockedOn(string strPath, string strPw)
     {
-        strPath = CreateVault(strPw);
         MainWindow w = Open();
         w.SetDatabasePath(strPath);
+        Unlock(w, strPw);
+        return w;
+    }
+
+    public static void Unlock(Window w, string strPw)
+    {
         Type(Find<Control>(w, "PwBox"), strPw);
         Click(Find<Button>(w, "UnlockBtn"));
-        Until(() => Find<Control>(w, "VaultView").IsVisible, "vault view");
-        return w;
+        Until(() => Shown(w, "VaultView"), "vault view");
+    }
+
+    /// <summary>An unsaved change made through the entry editor.</summary>
+    public static void AddEntry(Window w, string strTitle)
+    {
+        Click(Find<Button>(w, "NewEntryBtn"));
+        Find<TextBox>(w, "EditTitleBox").Text = strTitle;
+        Click(Find<Button>(w, "SaveEntryFormBtn"));
+        Assert.True(Shown(w, "UnsavedBadge"));
     }
 
     /// <summary>Titles in a vault on disk, read through a fresh session.</summary>
@@ -89,6 +110,10 @@ public sealed class WindowTestSupport : IDisposable
 
     public static T Find<T>(Window w, string strName) where T : Control =>
         w.FindControl<T>(strName) ?? throw new InvalidOperationException("No control named " + strName);
+
+    public static bool Shown(Window w, string strName) => Find<Control>(w, strName).IsVisible;
+
+    public static string Text(Window w, string strName) => Find<TextBlock>(w, strName).Text;
 
     /// <summary>For the few buttons the layout leaves unnamed.</summary>
     public static Button ByContent(Window w, string strContent) =>
