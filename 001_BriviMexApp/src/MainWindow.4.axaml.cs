@@ -202,8 +202,7 @@ public partial class MainWindow : Window
 			btnRemove.Click += (_, _) =>
 			{
 				m_removedCustomKeys.Add(ft.Key);
-				var ct = EditTypeCombo.SelectedItem as TypeChoice;
-				RebuildDynamicFieldsForType(ct?.Definition ?? EntryTypeCatalog.GetById("custom", m_customTemplates), m_editingEntry);
+				RebuildDynamicFieldsForSelectedType();
 			};
 			wrapper.Children.Add(btnRemove);
 		}
@@ -235,7 +234,11 @@ public partial class MainWindow : Window
 
 		NewCustomKeyBox.Text = string.Empty;
 		EntryFormErrorText.IsVisible = false;
+		RebuildDynamicFieldsForSelectedType();
+	}
 
+	private void RebuildDynamicFieldsForSelectedType()
+	{
 		var ct = EditTypeCombo.SelectedItem as TypeChoice;
 		// With no type selected, the rows are rebuilt against the "custom" definition.
 		var def = ct?.Definition ?? EntryTypeCatalog.GetById("custom", m_customTemplates);
