@@ -59,6 +59,7 @@ namespace BriviMex.Mcp
                     "notifications/initialized" => null,
                     "tools/list" => HandleToolsList(),
                     "tools/call" => HandleToolsCall(paramObj),
+                    _ when idNode == null && method.StartsWith("notifications/", StringComparison.Ordinal) => null,
                     _ => throw new JsonRpcException(-32601, "Method not found: " + method)
                 };
 

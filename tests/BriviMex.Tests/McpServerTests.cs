@@ -59,6 +59,7 @@ public sealed class McpServerTests : IDisposable
         Assert.Equal("2024-11-05", (string)Rpc("initialize")["result"]["protocolVersion"]);
         Assert.Equal(7, Rpc("tools/list")["result"]["tools"].AsArray().Count);
         Assert.Null(m_mcp.DispatchRequestJson("{\"method\":\"notifications/initialized\"}"));
+        Assert.Null(m_mcp.DispatchRequestJson("{\"method\":\"notifications/cancelled\",\"params\":{\"requestId\":2}}"));
         Assert.Equal(-32601, (int)Rpc("nope")["error"]["code"]);
         Assert.Equal(-32601, Code("nope", null));
         Assert.Equal(-32700, (int)JsonNode.Parse(m_mcp.DispatchRequestJson("{\"id\":"))["error"]["code"]);
