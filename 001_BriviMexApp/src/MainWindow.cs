@@ -645,9 +645,16 @@ public partial class MainWindow : Window
     {
         if (action == PendingLeaveAction.Lock)
         {
-            // The prompt appears only when nothing is saving and there are changes or a draft.
-            // Otherwise it locks straight away.
-            if (!IsBusySaving && m_session.IsOpen && VaultView.IsVisible && (m_session.IsModified || HasPendingEditorInput()))
+            // A lock during a save waits for it to end, so the check below sees what it left
+            // unsaved.
+            if (IsBusySaving)
+            {
+                try { await m_tSession; } catch (Exception) { }
+                if (m_bClosed || !m_session.IsOpen) return;
+            }
+            // The prompt appears only when there are changes or a draft. Otherwise it locks
+            // straight away.
+            if (m_session.IsOpen && VaultView.IsVisible && (m_session.IsModified || HasPendingEditorInput()))
             {
                 PromptManualLeave(PendingLeaveAction.Lock);
                 return;

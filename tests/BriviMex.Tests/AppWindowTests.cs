@@ -96,6 +96,17 @@ public sealed class AppWindowTests : IDisposable
         Until(() => !w.IsSessionOpen && Shown(w, "UnlockView"), "locked");
         Assert.Equal(strPath, Find<TextBox>(w, "PathBox").Text);
         Assert.Equal(new[] { "Banco" }, TitlesOnDisk(strPath, "clave"));
+
+        // A lock pressed while a save runs waits for it, then asks about the draft still open.
+        Unlock(w, "clave");
+        AddEntry(w, "Caja");
+        Click(Find<Button>(w, "NewEntryBtn"));
+        Find<TextBox>(w, "EditTitleBox").Text = "Borrador";
+        Click(Find<Button>(w, "SaveVaultBtn"));
+        w.KeyPress(Key.L, RawInputModifiers.Control, PhysicalKey.L, "l");
+        Until(() => Shown(w, "UnsavedClosePanel") || !w.IsSessionOpen, "prompt or lock");
+        Assert.True(w.IsSessionOpen && Shown(w, "EntryEditView"));
+        Assert.Equal(new[] { "Banco", "Caja" }, TitlesOnDisk(strPath, "clave"));
     }
 
     [AvaloniaFact]
