@@ -186,12 +186,16 @@ public partial class MainWindow : Window
 				TextWrapping = ft.Kind == EntryFieldKind.MultiLine ? Avalonia.Media.TextWrapping.Wrap : Avalonia.Media.TextWrapping.NoWrap,
 				MinHeight = ft.Kind == EntryFieldKind.MultiLine ? 64 : 32,
 			};
+			var strStored = veSource != null ? veSource.ReadCustomVisibleField(ft.Key) : string.Empty;
 			if (dPreservedVisible.TryGetValue(ft.Key, out var seedVis))
 				tb.Text = seedVis;
 			else if (veSource != null)
-				tb.Text = veSource.ReadCustomVisibleField(ft.Key);
+				tb.Text = strStored;
 
-			tb.TextChanged += (_, _) => { df.Dirty = true; };
+			// Dirty means the text differs from the stored value. TextChanged arrives through the
+			// dispatcher, so it follows the text set above too: a carried-over edit stays Dirty and
+			// an untouched field does not become Dirty.
+			tb.TextChanged += (_, _) => { df.Dirty = !string.Equals(tb.Text ?? string.Empty, strStored, StringComparison.Ordinal); };
 			df.VisibleBox = tb;
 			wrapper.Children.Add(tb);
 		}

@@ -224,7 +224,21 @@ public sealed class BrowseEditWindowTests : IDisposable
         Click(Find<Button>(w, "SaveVaultBtn"));
         Until(() => !Shown(w, "UnsavedBadge"), "saved");
 
-        w.ForceClose();
+        // An edit kept across an added field is a pending change; the stored text alone is not.
+        Click(Find<Button>(w, "EditEntryBtn"));
+        spFields.UpdateLayout();
+        spFields.GetVisualDescendants().OfType<TextBox>().Single().Text = "Taquilla-2";
+        Set(w, "NewCustomKeyBox", "Cuota");
+        Click(ByContent(w, "Añadir campo"));
+        Jobs();
+        w.Close();
+        Assert.True(Shown(w, "UnsavedClosePanel"));
+        Click(Find<Button>(w, "UnsavedCancelBtn"));
+        Click(Find<Button>(w, "CancelEntryFormBtn"));
+        Click(Find<Button>(w, "EditEntryBtn"));
+        Jobs();
+        w.Close();
+        Assert.False(Shown(w, "UnsavedClosePanel"));
         Until(() => !w.IsSessionOpen, "closed");
         MainWindow w2 = m_t.UnlockedOn(strPath, "pw");
         Click(Find<Button>(w2, "NewEntryBtn"));
