@@ -120,13 +120,24 @@ namespace BriviMex.App
                 else
                 {
                     // With no candidates the purge still runs with an empty selection and a .bak
-                    // refresh, so the recovery copy is rewritten under the new key.
-                    VaultPurgeResult pr = await RunSession(
-                        () => m_session.ExecuteConfirmedPurge(Array.Empty<string>(), true));
-                    // The banner is flagged as an error only when some path failed; a null result
-                    // leaves just the success text.
+                    // refresh, so the recovery copy is rewritten under the new key. It counts as a
+                    // save in flight, as in PurgeConfirm_Click.
+                    VaultPurgeResult pr = null;
+                    m_nSavesInFlight++;
+                    UpdateUiState();
+                    try
+                    {
+                        pr = await RunSession(
+                            () => m_session.ExecuteConfirmedPurge(Array.Empty<string>(), true));
+                    }
+                    catch (Exception ex) { exErr = ex; }
+                    finally { m_nSavesInFlight--; }
+                    UpdateUiState();
+                    // The banner is flagged as an error when the purge threw or some path failed; a
+                    // null result leaves just the success text.
                     ShowSaveBanner("Clave maestra cambiada. " +
-                        (pr != null ? pr.R10Notice : string.Empty), pr != null && pr.FailedPaths.Count > 0);
+                        (exErr != null ? "No se pudo completar la purga: " + exErr.Message : pr != null ? pr.R10Notice : string.Empty),
+                        exErr != null || (pr != null && pr.FailedPaths.Count > 0));
                 }
             }
             finally
