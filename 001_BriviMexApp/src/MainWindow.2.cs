@@ -196,6 +196,9 @@ namespace BriviMex.App
             // The confirm panel is hidden before the await so it cannot be pressed twice while the
             // take-over runs.
             TakeControlConfirmPanel.IsVisible = false;
+            // Counts as a save in flight so other saves and edits wait for the take-over.
+            m_nSavesInFlight++;
+            UpdateUiState();
             VaultTakeControlResult res = null;
             Exception ex = null;
             try
@@ -208,6 +211,10 @@ namespace BriviMex.App
             catch (Exception e2)
             {
                 ex = e2;
+            }
+            finally
+            {
+                m_nSavesInFlight--;
             }
 
             if (m_bClosed || !m_session.IsOpen || !VaultView.IsVisible)

@@ -206,8 +206,8 @@ namespace BriviMex.App
 
         /// <summary>
         /// This only sniffs leading signature bytes, so a file may pass here and still fail to
-        /// decode; that failure lands in the preview catch block. The BMP check uses just two
-        /// bytes, so it can match non-image data.
+        /// decode; that failure lands in the preview catch block. The BMP check also needs the
+        /// header's reserved bytes to be zero, so text that starts with "BM" is not taken for one.
         /// </summary>
         private static bool LooksLikeRasterImage(byte[] pb)
         {
@@ -219,7 +219,7 @@ namespace BriviMex.App
                 return true;
             if (pb[0] == 0x47 && pb[1] == 0x49 && pb[2] == 0x46 && pb[3] == 0x38) // GIF
                 return true;
-            if (pb[0] == 0x42 && pb[1] == 0x4D) // BMP
+            if (pb.Length >= 10 && pb[0] == 0x42 && pb[1] == 0x4D && pb[6] == 0 && pb[7] == 0 && pb[8] == 0 && pb[9] == 0) // BMP
                 return true;
             // For the RIFF container, bytes 8 to 11 are read as well, so this branch requires at
             // least 12 bytes.
