@@ -9,7 +9,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using BriviMex.Shared;
 using BriviMex.Shell;
-using KeePassLib.Interfaces;
 
 namespace BriviMex.Mcp
 {
@@ -69,7 +68,7 @@ namespace BriviMex.Mcp
                 var response = new JsonObject
                 {
                     ["jsonrpc"] = "2.0",
-                    ["id"] = idNode ?? (JsonNode)JsonValue.Create(0)!,
+                    ["id"] = idNode ?? JsonValue.Create(0),
                     ["result"] = result ?? new JsonObject()
                 };
                 return response.ToJsonString();
@@ -456,7 +455,7 @@ namespace BriviMex.Mcp
             // leaves the entry created in the session but reports an error.
             if (!string.IsNullOrWhiteSpace(m_session.FilePath))
             {
-                VaultSaveResult save = m_session.Save(null as IStatusLogger);
+                VaultSaveResult save = m_session.Save(null);
                 if (save.Outcome != VaultSaveOutcome.Saved)
                     throw new JsonRpcException(-32603, "Vault save failed: " + save.Message);
             }
@@ -534,10 +533,10 @@ namespace BriviMex.Mcp
 
             // Only the first four bytes are compared with KdbxMagic. This checks the file type,
             // not that the rest of the file is intact or decryptable.
-            byte[] header = new byte[4];
+            byte[] header = new byte[KdbxMagic.Length];
             using (FileStream fs = File.OpenRead(snapFull))
             {
-                if (fs.Read(header, 0, 4) < 4 || !header.AsSpan().SequenceEqual(KdbxMagic))
+                if (fs.Read(header, 0, KdbxMagic.Length) < KdbxMagic.Length || !header.AsSpan().SequenceEqual(KdbxMagic))
                     throw new JsonRpcException(-32602, "Snapshot file does not have a valid KDBX header.");
             }
 
@@ -778,7 +777,7 @@ namespace BriviMex.Mcp
             var response = new JsonObject
             {
                 ["jsonrpc"] = "2.0",
-                ["id"] = idNode ?? (JsonNode)JsonValue.Create(0)!,
+                ["id"] = idNode ?? JsonValue.Create(0),
                 ["error"] = new JsonObject
                 {
                     ["code"] = code,

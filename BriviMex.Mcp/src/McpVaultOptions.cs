@@ -5,7 +5,7 @@ namespace BriviMex.Mcp;
 /// </summary>
 public sealed class McpVaultOptions
 {
-    /// <summary>Full path to the required <c>config/mcp-servers.json</c> descriptor.</summary>
+    /// <summary>Optional path to the vault file opened at start (<c>--vault</c>).</summary>
     public string VaultPath { get; set; } = string.Empty;
 
     /// <summary>Optional explicit project directory for logs and AinSwap lifecycle operations.</summary>
