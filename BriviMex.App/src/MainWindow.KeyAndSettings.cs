@@ -13,7 +13,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using KeePassLib;
-using KeePassLib.Interfaces;
 using KeePassLib.Utility;
 using BriviMex.Shared;
 using BriviMex.Shell;
@@ -66,7 +65,7 @@ namespace BriviMex.App
                 Exception exErr = null;
                 try
                 {
-                    r = await RunSession(() => m_session.ChangeMasterKey(pbCurArg, pbNewArg, (IStatusLogger)null));
+                    r = await RunSession(() => m_session.ChangeMasterKey(pbCurArg, pbNewArg, null));
                 }
                 catch (Exception ex) { exErr = ex; }
                 finally
@@ -136,7 +135,7 @@ namespace BriviMex.App
                     // The banner is flagged as an error when the purge threw or some path failed; a
                     // null result leaves just the success text.
                     ShowSaveBanner("Clave maestra cambiada. " +
-                        (exErr != null ? "No se pudo completar la purga: " + exErr.Message : pr != null ? pr.R10Notice : string.Empty),
+                        (exErr != null ? "No se pudo completar la purga: " + exErr.Message : pr != null ? pr.RemanenceNotice : string.Empty),
                         exErr != null || (pr != null && pr.FailedPaths.Count > 0));
                 }
             }
@@ -365,7 +364,7 @@ namespace BriviMex.App
 
         private void ApplyTheme()
         {
-            ThemePalette.Apply(Avalonia.Application.Current, this, m_theme);
+            ThemePalette.Apply(Application.Current, this, m_theme);
             RefreshToolbarV2Labels();
         }
 
@@ -521,8 +520,7 @@ namespace BriviMex.App
         private void Sort_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (m_bRefreshingUi || IsBusySaving || !m_session.IsOpen) return;
-            string strSelectedUuid = m_entry != null ? m_entry.Uuid : null;
-            RefreshEntries(strSelectedUuid);
+            RefreshEntries(m_entry != null ? m_entry.Uuid : null);
         }
 
         private void DisposeActiveTotpKey()

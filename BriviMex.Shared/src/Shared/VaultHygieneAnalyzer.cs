@@ -18,7 +18,7 @@ namespace BriviMex.Shared
 
     /// <summary>
     /// One entry as the analyzer sees it. Secrets are behind delegates so they are read only while
-    /// the analysis runs, and the analyzer zeroes what it reads.
+    /// the analysis runs, and the analyzer zeroes the passwords it reads.
     /// </summary>
     public sealed class HygieneEntrySnapshot
     {
@@ -62,7 +62,7 @@ namespace BriviMex.Shared
         public const int MinCharClasses = 3;
 
         /// <summary>
-        /// Weak, reused and expired passwords and expiring attached certificates. Any exception from
+        /// Weak and reused passwords, expired entries and expiring attached certificates. Any exception from
         /// the snapshots' readers gives the Error state instead of escaping into the UI.
         /// </summary>
         public static VaultHygieneReport Analyze(IEnumerable<HygieneEntrySnapshot> snapshots)

@@ -84,6 +84,6 @@ namespace BriviMex.Shell
         public string Message { get; init; } = string.Empty;
         /// <summary>Paths not deleted (refused or failed), and a .bak that could not be refreshed.</summary>
         public List<string> FailedPaths { get; init; } = new List<string>();
-        public string R10Notice { get; init; } = string.Empty;
+        public string RemanenceNotice { get; init; } = string.Empty;
     }
 }

@@ -14,7 +14,7 @@ namespace BriviMex.Shell
     /// <summary>Copies, emergency copies, master-key change and the purge of files under the old key.</summary>
     public sealed partial class VaultSession
     {
-        private const string R10Text =
+        private const string RemanenceText =
             "Aviso (R10): los soportes SSD (TRIM) y las copias del sistema (instantáneas, copias de seguridad) " +
             "pueden conservar sectores anteriores fuera del control de BRIVIMEX.";
 
@@ -127,14 +127,14 @@ namespace BriviMex.Shell
 
         /// <summary>What SaveCopy and SaveMemoryEmergencyCopy share: a new file, never over the open
         /// vault nor over an existing file, remembered as a copy this session wrote.</summary>
-        private VaultSaveResult WriteCopy(string path, Func<byte[]> fnData, string strOwnPath, string strSaved, string strFailed)
+        private VaultSaveResult WriteCopy(string path, Func<byte[]> fnData, string strOwnPathMessage, string strSaved, string strFailed)
         {
             Interlocked.Increment(ref m_nSaving);
             try
             {
                 string strFull = Path.GetFullPath(path);
                 if (m_strPath != null && PathComparer.Equals(strFull, m_strPath))
-                    return VaultSaveResult.Of(VaultSaveOutcome.Failed, strOwnPath);
+                    return VaultSaveResult.Of(VaultSaveOutcome.Failed, strOwnPathMessage);
                 VaultSaveResult rRefused = RefuseExisting(strFull);
                 if (rRefused != null) return rRefused;
 
@@ -337,7 +337,7 @@ namespace BriviMex.Shell
                 strMsg += " No se pudieron borrar: " + string.Join(", ", lFailed) + ".";
             lFailed.InsertRange(0, lRefused);
             if (strBakFailed != null) lFailed.Add(strBakFailed);
-            return new VaultPurgeResult { Message = strMsg, FailedPaths = lFailed, R10Notice = R10Text };
+            return new VaultPurgeResult { Message = strMsg, FailedPaths = lFailed, RemanenceNotice = RemanenceText };
         }
 
         /// <summary>The bytes are overwritten before the delete so the old key's ciphertext does not
