@@ -149,7 +149,7 @@ namespace BriviMex.App
                     // The stream wraps the array read-only and is disposed right after decoding,
                     // so the bitmap must not depend on the stream staying open.
                     using (MemoryStream ms = new MemoryStream(pData, false))
-                        m_previewBitmap = new Avalonia.Media.Imaging.Bitmap(ms);
+                        m_previewBitmap = new Bitmap(ms);
                     DPreviewImage.Source = m_previewBitmap;
                     DPreviewImage.IsVisible = true;
                 }
@@ -596,7 +596,7 @@ namespace BriviMex.App
             // The flag is saved and restored rather than just reset, so nested refreshes keep the
             // outer state. While it is set, changing the selection does not trigger a field
             // rebuild.
-            bool b = m_bRefreshingUi;
+            bool bWasRefreshingUi = m_bRefreshingUi;
             m_bRefreshingUi = true;
             try
             {
@@ -616,7 +616,7 @@ namespace BriviMex.App
             }
             finally
             {
-                m_bRefreshingUi = b;
+                m_bRefreshingUi = bWasRefreshingUi;
             }
         }
 
@@ -627,7 +627,7 @@ namespace BriviMex.App
             return "login";
         }
 
-        private void EditType_SelectionChanged(object sender, Avalonia.Controls.SelectionChangedEventArgs e)
+        private void EditType_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Events fired during programmatic refresh or while the editor is hidden are ignored,
             // so fields are rebuilt only when the user changes the type.

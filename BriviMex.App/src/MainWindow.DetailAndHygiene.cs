@@ -46,7 +46,7 @@ public partial class MainWindow : Window
 
         // This type check only matters when no certificate data is found; parsed data is shown for
         // any entry type.
-        bool bFacadeImportable = string.Equals(ve.TypeId, "certificate", StringComparison.OrdinalIgnoreCase);
+        bool bCertificateType = string.Equals(ve.TypeId, "certificate", StringComparison.OrdinalIgnoreCase);
 
         byte[]? abCandidate = null;
         string strCandidateName = string.Empty;
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
         {
             // With no certificate data, only entries typed "certificate" show the panel, with a
             // "no data" status. Other entry types stay hidden.
-            if (!bFacadeImportable)
+            if (!bCertificateType)
             {
                 return;
             }
@@ -237,12 +237,12 @@ public partial class MainWindow : Window
 
         // Each snapshot's lambdas capture their own per-iteration local veLambda. Passwords and
         // attachments are only read when the analyzer invokes those delegates.
-        List<VaultEntry> ahw = m_session.GetEntries(null, null);
-        List<HygieneEntrySnapshot> ahs = new List<HygieneEntrySnapshot>(ahw.Count);
-        for (int i = 0; i < ahw.Count; i++)
+        List<VaultEntry> lEntries = m_session.GetEntries(null, null);
+        List<HygieneEntrySnapshot> lSnapshots = new List<HygieneEntrySnapshot>(lEntries.Count);
+        for (int i = 0; i < lEntries.Count; i++)
         {
-            VaultEntry veLambda = ahw[i];
-            ahs.Add(new HygieneEntrySnapshot
+            VaultEntry veLambda = lEntries[i];
+            lSnapshots.Add(new HygieneEntrySnapshot
             {
                 Uuid = veLambda.Uuid,
                 Title = veLambda.Title,
@@ -254,7 +254,7 @@ public partial class MainWindow : Window
             });
         }
 
-        VaultHygieneReport rep = VaultHygieneAnalyzer.Analyze(ahs);
+        VaultHygieneReport rep = VaultHygieneAnalyzer.Analyze(lSnapshots);
 
         switch (rep.State)
         {

@@ -11,7 +11,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 
-using KeePassLib.Interfaces;
 using KeePassLib.Utility;
 
 using BriviMex.Shared;
@@ -119,7 +118,7 @@ namespace BriviMex.App
             {
                 res = await RunSession(delegate
                 {
-                    return m_session.SaveOverwrite((IStatusLogger)null);
+                    return m_session.SaveOverwrite(null);
                 });
             }
             catch (Exception e2)
@@ -171,7 +170,7 @@ namespace BriviMex.App
             ShowSaveBanner("Guardado cancelado; los cambios siguen en memoria sin guardar.", false);
         }
 
-        private string VaultSessionMsgReadOnly()
+        private string ReadOnlyMessage()
         {
             return "La base está abierta en solo lectura; no se puede guardar.";
         }
@@ -297,8 +296,8 @@ namespace BriviMex.App
                 return;
             }
 
-            // The buffer reference is captured before the await so the save uses the bytes present
-            // at click time even if the field is cleared meanwhile.
+            // The buffer reference is captured before the await so the save still has it if the
+            // field is set to null meanwhile.
             byte[] pbCopy = m_pbMemoryEmergency;
             m_nSavesInFlight++;
             UpdateUiState();
@@ -351,7 +350,7 @@ namespace BriviMex.App
             }
             if (m_session.IsReadOnly)
             {
-                ShowSaveBanner(m_session.ReadOnlyReason ?? VaultSessionMsgReadOnly(), true);
+                ShowSaveBanner(m_session.ReadOnlyReason ?? ReadOnlyMessage(), true);
                 return;
             }
 
@@ -458,7 +457,7 @@ namespace BriviMex.App
                 m_groupPanelMode = GroupPanelMode.None;
                 m_editingGroup = null;
                 GroupEditPanel.IsVisible = false;
-                RefreshGroups(gFocus != null ? (string)gFocus.Uuid : null, null);
+                RefreshGroups(gFocus != null ? gFocus.Uuid : null, null);
                 UpdateUiState();
             }
             catch (Exception ex)
@@ -524,7 +523,7 @@ namespace BriviMex.App
             }
             if (m_session.IsReadOnly)
             {
-                ShowSaveBanner(m_session.ReadOnlyReason ?? VaultSessionMsgReadOnly(), true);
+                ShowSaveBanner(m_session.ReadOnlyReason ?? ReadOnlyMessage(), true);
                 return;
             }
 
@@ -678,7 +677,7 @@ namespace BriviMex.App
                 }
 
                 CloseEntryEditForm();
-                RefreshGroups(null, veResult != null ? (string)veResult.Uuid : null);
+                RefreshGroups(null, veResult != null ? veResult.Uuid : null);
                 UpdateUiState();
             }
             catch (Exception ex)

@@ -161,12 +161,12 @@ namespace BriviMex.App
                 MemoryRecoveryErrorText.IsVisible = false;
                 MemoryRecoveryBanner.IsVisible = true;
             }
-            // The extreme warning takes the banner before the opening notices and is shown only
-            // once, since it is cleared right after.
-            if (!string.IsNullOrEmpty(m_strD10ExtremeWarning))
+            // The critical warning takes the banner instead of the opening notices and is shown
+            // only once, since it is cleared right after.
+            if (!string.IsNullOrEmpty(m_strCriticalWarning))
             {
-                ShowSaveBanner(m_strD10ExtremeWarning!, error: true);
-                m_strD10ExtremeWarning = null;
+                ShowSaveBanner(m_strCriticalWarning!, error: true);
+                m_strCriticalWarning = null;
             }
             else if (rOpen is not null && rOpen.Notices.Count != 0)
             {
@@ -323,7 +323,7 @@ namespace BriviMex.App
                 strError = "Escriba una contraseña maestra o elija un fichero de clave.";
             else if (strPath.Length == 0)
                 strError = "Indique dónde guardar la base nueva.";
-            // D03: no regrabar una base existente creando otra vacía encima.
+            // No regrabar una base existente creando otra vacía encima.
             else if (File.Exists(strPath) || Directory.Exists(strPath))
                 strError = "Ya existe un fichero con ese nombre y no se sobrescribe; elija otro nombre.";
             else if (strKey.Length != 0 && !File.Exists(strKey))
@@ -540,10 +540,9 @@ namespace BriviMex.App
             bool bEditEnabled = bOpen && !bReadOnly && !bBusy;
 
             GroupRow? gr = GroupList.SelectedItem as GroupRow;
-            // "bRootSelected" is true for any group with a UUID; only the depth-0 group is the
-            // true root, which cannot be moved or deleted.
-            bool bRootSelected = gr != null && gr.Group != null && !string.IsNullOrEmpty(gr.Group.Uuid);
-            bool bTrueRootSelected = gr != null && gr.Group != null && gr.Group.Depth == 0 && !string.IsNullOrEmpty(gr.Group.Uuid);
+            // Only the depth-0 group is the root, which cannot be moved or deleted.
+            bool bGroupSelected = gr != null && gr.Group != null && !string.IsNullOrEmpty(gr.Group.Uuid);
+            bool bRootSelected = gr != null && gr.Group != null && gr.Group.Depth == 0 && !string.IsNullOrEmpty(gr.Group.Uuid);
 
             UnsavedBadge.IsVisible = bOpen && m_session.IsModified;
             ReadOnlyBanner.IsVisible = bOpen && bReadOnly;
@@ -582,9 +581,9 @@ namespace BriviMex.App
             PurgeConfirmBtn.IsEnabled = bEditEnabled;
             PurgeSkipBtn.IsEnabled = bOpen && !bBusy;
             NewGroupBtn.IsEnabled = bEditEnabled;
-            EditGroupBtn.IsEnabled = bEditEnabled && bRootSelected;
-            MoveGroupBtn.IsEnabled = bEditEnabled && bRootSelected && !bTrueRootSelected;
-            DeleteGroupBtn.IsEnabled = bEditEnabled && bRootSelected && !bTrueRootSelected;
+            EditGroupBtn.IsEnabled = bEditEnabled && bGroupSelected;
+            MoveGroupBtn.IsEnabled = bEditEnabled && bGroupSelected && !bRootSelected;
+            DeleteGroupBtn.IsEnabled = bEditEnabled && bGroupSelected && !bRootSelected;
             SaveGroupBtn.IsEnabled = bEditEnabled;
             NewEntryBtn.IsEnabled = bEditEnabled;
             EditEntryBtn.IsEnabled = bEditEnabled && m_entry is not null;
@@ -678,7 +677,7 @@ namespace BriviMex.App
                 return;
             if (m_session.IsReadOnly)
             {
-                ShowSaveBanner(m_session.ReadOnlyReason ?? VaultSessionMsgReadOnly(), error: true);
+                ShowSaveBanner(m_session.ReadOnlyReason ?? ReadOnlyMessage(), error: true);
                 return;
             }
             // The in-flight counter makes IsBusySaving true, which disables editing and blocks

@@ -46,7 +46,7 @@ namespace BriviMex.App;
     bool             m_bAutoLockRunning;
     byte[]           m_pbMemoryEmergency;
     string           m_strMemoryEmergencyDbPath;
-    string           m_strD10ExtremeWarning;
+    string           m_strCriticalWarning;
     TotpKey          m_activeTotpKey;
     Bitmap           m_previewBitmap;
     string           m_strLoadedCustomTemplatesPath;

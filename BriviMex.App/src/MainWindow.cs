@@ -106,15 +106,15 @@ public partial class MainWindow : Window
 
     public bool IsUiSaving => m_nSavesInFlight > 0;
 
-    /// <summary>Override para pruebas headless del selector de apertura (SAFE).</summary>
+    /// <summary>Override para pruebas headless del selector de apertura.</summary>
     public Func<string, string, string[], Task<string>> FileOpenPickerOverrideAsync { get; set; }
 
-    /// <summary>Override para pruebas headless del selector de guardado (SAFE).</summary>
+    /// <summary>Override para pruebas headless del selector de guardado.</summary>
     public Func<string, string, string, string[], Task<string>> FileSavePickerOverrideAsync { get; set; }
 
     private bool IsBusySaving => m_nSavesInFlight > 0 || m_session.IsSaving;
 
-    /// <summary>SAFE: detecta cierre vía X / Cerrar del SO y delega en la lógica unificada.</summary>
+    /// <summary>Detecta cierre vía X / Cerrar del SO y delega en la lógica unificada.</summary>
     private void OnWindowClosing(object sender, WindowClosingEventArgs e)
     {
         if (HandleClosingRequest(e.CloseReason))
@@ -122,7 +122,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// SAFE: gestiona el cierre desde la X, Alt+F4, menú del sistema o aplicación en curso.
+    /// Gestiona el cierre desde la X, Alt+F4, menú del sistema o aplicación en curso.
     /// CERO PÉRDIDA SILENCIOSA: durante guardado debe terminar antes; si hay cambios/edición/búsqueda pendiente del apagado,
     /// se abre el panel propio de cambios y la aplicación NO cierra hasta decisión explícita.
     /// </summary>
@@ -218,7 +218,7 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>SAFE: rellena solo el campo ruta, nunca contraseña ni keyfile.</summary>
+    /// <summary>Rellena solo el campo ruta, nunca contraseña ni keyfile.</summary>
     public void SetDatabasePath(string strPath)
     {
         PathBox.Text = strPath ?? string.Empty;
@@ -226,7 +226,7 @@ public partial class MainWindow : Window
 
     public bool IsSessionOpen => m_session.IsOpen;
 
-    /// <summary>SAFE: tiempo máximo sin interacción antes de bloqueo automático.</summary>
+    /// <summary>Tiempo máximo sin interacción antes de bloqueo automático.</summary>
     public TimeSpan IdleLockDelay
     {
         get => m_tsIdle;
@@ -241,14 +241,14 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>SAFE: retardo de limpieza del portapapeles.</summary>
+    /// <summary>Retardo de limpieza del portapapeles.</summary>
     public TimeSpan ClipboardClearDelay
     {
         get => m_tmClip.Interval;
         set => m_tmClip.Interval = value;
     }
 
-    /// <summary>SAFE: portapapeles seguro inyectable.</summary>
+    /// <summary>Portapapeles seguro inyectable.</summary>
     public ISecretClipboard SecretClipboard
     {
         get
@@ -273,7 +273,7 @@ public partial class MainWindow : Window
     }
 
 
-    /// <summary>SAFE: bloqueo automático por suspensión/bloqueo/fin de sesión.</summary>
+    /// <summary>Bloqueo automático por suspensión/bloqueo/fin de sesión.</summary>
     public bool LockEventsHooked => m_bLockHooked;
 
     [SupportedOSPlatform("windows")]
@@ -341,7 +341,7 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>SAFE: bloqueo UI lógico por evento de sesión/energía (sin minimizar BRIVIMEX).</summary>
+    /// <summary>Bloqueo UI lógico por evento de sesión/energía (sin minimizar BRIVIMEX).</summary>
     public Task LockForReason(LockReason r)
     {
         if (m_bClosed || !LockEvents.ShouldLock(r))
@@ -368,7 +368,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// SAFE (CERO PÉRDIDA ACUMULATIVA): cadena fija obligatoria antes de bloquear/cerrar una DB con cambios.
+    /// Cero pérdida acumulativa: cadena fija obligatoria antes de bloquear/cerrar una DB con cambios.
     /// 1) Si hay cambios y el guardado en disco es OK → lock con aviso.
     /// 2) Si no se puede escribir en ruta activa → copia de emergencia cifrada.
     /// 3) Si tampoco → buffer cifrado en memoria, nunca solo en claro.
@@ -392,7 +392,7 @@ public partial class MainWindow : Window
             }
             // The window may have closed while awaiting.
             if (m_bClosed) return;
-            // SAFE: si el editor tiene contenido sin confirmar, se intenta aplicar como borrador antes de la cascada de guardado.
+            // Si el editor tiene contenido sin confirmar, se intenta aplicar como borrador antes de la cascada de guardado.
             if (m_session.IsOpen && VaultView.IsVisible && HasPendingEditorInput())
                 TryCommitPendingDraftForLeave(autoLockDraft: true);
             // With no open vault or no changes there is nothing to preserve, so it only locks.
@@ -402,7 +402,6 @@ public partial class MainWindow : Window
                 return;
             }
 
-            string strDisk0 = null;
             // A read-only session skips the disk save and goes straight to the emergency copy.
             if (!m_session.IsReadOnly)
             {
@@ -419,8 +418,7 @@ public partial class MainWindow : Window
                     // Si la copia en memoria correspondía a esta ruta, se limpia: ya quedó en disco.
                     if (SameFullPath(m_strMemoryEmergencyDbPath, m_session.FilePath))
                         ClearMemoryEmergencyBuffer();
-                    strDisk0 = "Bloqueo automático: cambios guardados automáticamente en la base.";
-                    await LockVaultCore(strDisk0);
+                    await LockVaultCore("Bloqueo automático: cambios guardados automáticamente en la base.");
                     return;
                 }
             }
@@ -478,7 +476,7 @@ public partial class MainWindow : Window
                 + " memoria; los cambios sin guardar no se pudieron conservar.";
             // Kept in a field as well as shown, because the lock notice alone is cleared by the
             // next lock.
-            m_strD10ExtremeWarning = strCritical;
+            m_strCriticalWarning = strCritical;
             await LockVaultCore(strCritical);
         }
         finally
@@ -488,7 +486,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// SAFE: detecta borrador pendiente antes de cerrar/bloquear para que la aplicación NUNCA caiga de sorpresa
+    /// Detecta borrador pendiente antes de cerrar/bloquear para que la aplicación NUNCA caiga de sorpresa
     /// ni pierda lo escrito: se ofrece confirmar primero.
     /// </summary>
     private bool HasPendingEditorInput()
@@ -534,7 +532,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// SAFE: confirma el borrador pendiente del editor de entradas o de grupos sin intervención del usuario.
+    /// Confirma el borrador pendiente del editor de entradas o de grupos sin intervención del usuario.
     /// Devuelve true si el borrador se aplicó o no había nada pendiente;
     /// false si la confirmación falló (se conserva pendiente y se muestra el error).
     /// </summary>
@@ -544,7 +542,7 @@ public partial class MainWindow : Window
         if (EntryEditView.IsVisible)
         {
             string strTitle = EditTitleBox.Text ?? string.Empty;
-            // SAFE (autobloqueo): un borrador de entrada nueva SIN título se conserva igualmente con un título por defecto.
+            // Autobloqueo: un borrador de entrada nueva SIN título se conserva igualmente con un título por defecto.
             if (autoLockDraft && m_editingEntry == null && String.IsNullOrWhiteSpace(strTitle))
                 strTitle = "Borrador sin título";
             VaultEntryFields fields = new VaultEntryFields
@@ -788,7 +786,7 @@ public partial class MainWindow : Window
         return picks[0].TryGetLocalPath();
     }
 
-    /// <summary>SAFE: selector de guardado de ficheros.</summary>
+    /// <summary>Selector de guardado de ficheros.</summary>
     private async Task<string> PickSaveFileAsync(string strTitle, string strSuggestedFileName,
         string strDefaultExtension, string strTypeName, string[] vPatterns, bool bShowOverwritePrompt = false)
     {
@@ -810,8 +808,7 @@ public partial class MainWindow : Window
 
     private async void BrowseDb_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
-        string[] v = new[] { "*.kdbx" };
-        string strPath = await PickFileAsync("Base de datos", "Bases de datos KDBX", v);
+        string strPath = await PickFileAsync("Base de datos", "Bases de datos KDBX", new[] { "*.kdbx" });
         if (strPath != null)
         {
             PathBox.Text = strPath;
@@ -821,8 +818,7 @@ public partial class MainWindow : Window
 
     private async void BrowseKey_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
-        string[] v = new[] { "*.keyx", "*.key" };
-        string strPath = await PickFileAsync("Fichero de clave", "Ficheros de clave", v);
+        string strPath = await PickFileAsync("Fichero de clave", "Ficheros de clave", new[] { "*.keyx", "*.key" });
         if (strPath != null)
             KeyBox.Text = strPath;
     }

@@ -119,7 +119,7 @@ namespace BriviMex.App
                     string? text = null;
                     // Read failures are swallowed, so a failed paste leaves the box unchanged.
                     try { text = await cb.TryGetTextAsync(); }  // clipboard may be empty or non-text
-                    catch (System.Exception) { }
+                    catch (Exception) { }
                     if (string.IsNullOrEmpty(text)) break;
                     foreach (char ch in text) Append(ch);
                     UpdateDots();
